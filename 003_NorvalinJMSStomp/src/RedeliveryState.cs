@@ -1,0 +1,92 @@
+using System;
+
+#if ADOBE
+using Norvalin.Adobe.Security;
+using Norvalin.Core;
+using Norvalin.Core.Configuration;
+using Norvalin.Core.Http;
+using Norvalin.Core.Service;
+using Norvalin.Core.Util;
+using Norvalin.Core.Util.Buffer;
+#else
+using Norvalin.Gateway.Management.System;
+using Norvalin.Net.Configuration;
+using Norvalin.Net.Http;
+using Norvalin.Net.Service;
+using Norvalin.Net.Util;
+using Norvalin.Net.Util.Buffer;
+using Norvalin.Net.Ws;
+using Norvalin.Security.Encoding;
+using Norvalin.Common.Util;
+using Norvalin.Management.Directory;
+#endif
+
+using Int8Array = System.Byte;
+
+using Norvalin.Chai;
+using Norvalin.JMS.Util;
+using Norvalin.HTML5;
+namespace Norvalin.JMS.Stomp
+{
+    class RedeliveryState : StateMachine
+    {
+        public static readonly int NO_REPLAY = 0;
+        public static readonly int CHECKING_REDELIVERY = 1;
+        public static readonly int WAITING_FOR_LAST_ACK = 2;
+        public static readonly int WAITING_FOR_LAST_ACK_RECEIPT = 3;
+        public static readonly int REPLAY_COMPLETE = 4;
+
+        private IGenericMessage _lastCheckedMessage;
+        private string _onReceiptOfThisMessageIdChuckRedeliveryMessages = null;
+
+        public RedeliveryState(int initState)
+            : base(initState)
+        {
+        }
+
+        public void NextCheckedMessage(IGenericMessage message)
+        {
+            _lastCheckedMessage = message;
+        }
+
+        internal bool CheckingForRedelivery()
+        {
+            return State == CHECKING_REDELIVERY;
+        }
+
+        internal void WaitForLastAck()
+        {
+            TransitionTo(WAITING_FOR_LAST_ACK); 
+        }
+
+        internal IGenericMessage LastReplayMessage
+        {
+            get
+            {
+                if (!(State == WAITING_FOR_LAST_ACK ||
+                      State == WAITING_FOR_LAST_ACK_RECEIPT)) {
+                    throw new JMSException("Illegal state: last replay message unknown");
+                }
+                return _lastCheckedMessage;
+            }
+        }
+
+        internal void WaitForAckReceipt(string messageId)
+        {
+            TransitionTo(WAITING_FOR_LAST_ACK_RECEIPT);
+            _onReceiptOfThisMessageIdChuckRedeliveryMessages = messageId;
+        }
+
+        internal bool FoundAckReceipt(string messageID)
+        {
+            return object.ReferenceEquals(_onReceiptOfThisMessageIdChuckRedeliveryMessages, messageID);
+        }
+
+        internal void ReplayComplete()
+        {
+            _onReceiptOfThisMessageIdChuckRedeliveryMessages = null;
+            TransitionTo(REPLAY_COMPLETE);
+        }
+
+    }
+}
