@@ -297,8 +297,9 @@ namespace Norvalin.Chai {
 							// block, make reset event wait on itemAdded to be signalled.
 							itemAdded.Reset();
 							var remainingTime = expires - DateTime.Now;
-							// block on the itemAdded event if timeout is greater than 0
-							if(remainingTime.Ticks > 0 && itemAdded.WaitOne(remainingTime))
+							// block on the itemAdded event if timeout is greater than 0; a Put that came
+							// before the Reset above is seen through count
+							if(remainingTime.Ticks > 0 && (count.Get() > 0 || itemAdded.WaitOne(remainingTime)))
 							{
 								result = Extract();
 								// nothing could be extracted, return null

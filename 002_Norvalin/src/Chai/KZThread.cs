@@ -67,7 +67,11 @@ namespace Norvalin.Chai
 		
 		public void Interrupt()
 		{
-			throw new Exception("Thread cannot be interrupted");
+			// Wakes the captured thread from a blocking wait with ThreadInterruptedException.
+			if (_thread != null)
+			{
+				_thread.Interrupt();
+			}
 		}
 		
 		public static KZThread CurrentThread
