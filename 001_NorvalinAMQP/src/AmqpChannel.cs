@@ -68,9 +68,25 @@ namespace Norvalin.AMQP
                 errorFrame.args = amqpFrame.args;
                 OnError(errorFrame);
                 OnClose(amqpFrame);
+                // The broker's close is answered at once, and the channel takes no more requests.
+                _ChannelWrite(this, new object[] { this, MethodLookup.LookupMethod("2041"), _id, new object[0], null, null });
+                _asyncClient._stateMachine.EnterState("closed", input, frame);
                 return false;
             }
-            return _asyncClient._stateMachine.FeedInput(input, frame);
+            bool fed = _asyncClient._stateMachine.FeedInput(input, frame);
+            if (fed || (input != "deliverBasicFrame" && input != "headerFrame" && input != "bodyFrame"))
+            {
+                return fed;
+            }
+            // A delivery that comes while the channel waits for a reply is read without leaving
+            // that state.
+            if (input == "deliverBasicFrame")
+                DeliveryHandler(this, input, frame, null);
+            else if (input == "headerFrame")
+                ContentHeaderHandler(this, input, frame, null);
+            else
+                MessageBodyHandler(this, input, frame, null);
+            return true;
         }
 
         /// <summary>
@@ -1106,7 +1122,9 @@ namespace Norvalin.AMQP
                 "cancelBasicAction", 
                 "selectTxAction", 
                 "commitTxAction", 
-                "rollbackTxAction"
+                "rollbackTxAction",
+                "qosBasicAction",
+                "recoverBasicAction"
             };
             newConstraint.inputs = InputsList1;
             newConstraint.targetState = "waiting";
@@ -1117,6 +1135,9 @@ namespace Norvalin.AMQP
             // channelReady and the next queued action can proceed straight away.
             string[] InputsList2 = new string[] { "publishBasicAction",
                 "ackBasicAction",
+                "rejectBasicAction",
+                "flowOkChannelAction",
+                "closeOkChannelAction",
             };
             newConstraint.inputs = InputsList2;
             newConstraint.targetState = "channelReady";
@@ -1188,6 +1209,8 @@ namespace Norvalin.AMQP
                 "getOkBasicFrame",
                 "getEmptyBasicFrame",
                 "consumeOkBasicFrame",
+                "qosOkBasicFrame",
+                "recoverOkBasicFrame",
                 "nowaitAction" };
             // The getOk and getEmpty replies are also accepted in waiting, and any listed reply
             // returns the machine to channelReady. The reply is not checked against the request
@@ -1223,7 +1246,7 @@ namespace Norvalin.AMQP
             // Closing state
             newConstraint = new Rules();
             list = new List<Rules>();
-            string[] Input8 = new string[] { "closeOkAction" };
+            string[] Input8 = new string[] { "closeOkChannelAction" };
             newConstraint.targetState = "closed";
             newConstraint.inputs = Input8;
             list.Add(newConstraint);
@@ -1976,6 +1999,11 @@ namespace Norvalin.AMQP
                     case "purgeOkQueue":
                         OnPurgeQueue(frame);
                         break;
+                    case "qosOkBasic":
+                        break;
+                    case "recoverOkBasic":
+                        OnRecoverBasic(frame);
+                        break;
                     // A reply name that is not listed throws before the continuation runs, so the
                     // pending caller is not called back for it.
                     default:
@@ -2000,8 +2028,10 @@ namespace Norvalin.AMQP
             if (waitingAction.actionName != null)
             {
                 // The waiting action is cleared before its callbacks run. A callback that queues
-                // another synchronous request will therefore not find this one still pending.
-                _asyncClient._waitingAction = null;
+                // another synchronous request will therefore not find this one still pending. A
+                // getOk keeps it for MessageBodyHandler, which completes the get with the body.
+                if (input != "getOkBasicFrame")
+                    _asyncClient._waitingAction = null;
                 if (input == "closeChannelFrame")
                 {
                     // On a close while a get is pending, the error callback runs first. Close
@@ -2109,12 +2139,14 @@ namespace Norvalin.AMQP
             // the content properties and the body together.
             bodyFrame.args = _headerFrame.args;
             bodyFrame.methodName = _headerFrame.methodName;
+            bodyFrame.contentProperties = _headerFrame.contentProperties;
             AmqpEventArgs args = new AmqpEventArgs(bodyFrame, _headerFrame.contentProperties);
             Action waitingAction = (Action)_asyncClient._waitingAction;
             // Only a getOkBasic body completes the pending GetBasic call. Pushed deliveries have
             // no waiting action and only raise MessageEvent.
             if (bodyFrame.methodName == "getOkBasic")
             {
+                OnGetBasic(bodyFrame);
                 waitingAction.continuation(this, args);
             }
             // MessageEvent fires for both pushed deliveries and GetBasic results. Unlike the On*
@@ -2199,7 +2231,7 @@ namespace Norvalin.AMQP
         {
             // The format is logName, a colon, the message, then the instance id in brackets.
             // Example: "AmqpChannel: Firing Open Event [3]" for the third channel created.
-            Util.Logger.log(logName + ": " + msg + " [" + id + "]");
+            Logger.log(logName + ": " + msg + " [" + id + "]");
         }
     }
 }

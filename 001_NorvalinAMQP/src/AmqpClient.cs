@@ -141,6 +141,13 @@ namespace Norvalin.AMQP
 
             rulesArr.Add(rules);
 
+            // A broker that refuses the open (an unknown virtual host) closes the connection here;
+            // GenericResponseHandler reports it and answers close-ok.
+            rules = new Rules();
+            rules.inputs = new string[] { "closeConnectionFrame" };
+            rules.targetState = "closed";
+            rulesArr.Add(rules);
+
             // RegisterSynchronousRequest stores the open action as the waiting action, so
             // GenericResponseHandler can call its continuation when open-ok arrives.
             _asyncClient._stateMachine.AddState("opening", rulesArr, RegisterSynchronousRequest, GenericResponseHandler);
@@ -171,6 +178,7 @@ namespace Norvalin.AMQP
                                 "getEmptyBasicFrame",
                                 "consumeOkBasicFrame",
                                 "recoverOkBasicFrame",
+                                "qosOkBasicFrame",
                                 "rejectOkBasicFrame",
                                 "deliverBasicFrame",
                                 "bodyFrame",
@@ -366,7 +374,7 @@ namespace Norvalin.AMQP
         {
             if (_readyState == OPEN)
             {
-                CloseConnection(0, "", 0, 0, null, null);
+                CloseConnection(AmqpConstants.REPLY_SUCCESS, "", 0, 0, null, null);
             }
             else if (_readyState == CONNECTING)
             { 
@@ -382,14 +390,16 @@ namespace Norvalin.AMQP
         { 
             // Numbers start at 1 because channel 0 carries connection methods. They are never
             // reused within this client.
-            int channelNumber = ++_channelCount;
-            AmqpChannel channel = new AmqpChannel(channelNumber, this, callback);
+            // The machine's lock holds back incoming frames until the channel is registered, so
+            // IdlingHandler can find it when open-ok comes back.
+            lock (_asyncClient._stateMachine)
+            {
+                int channelNumber = ++_channelCount;
+                AmqpChannel channel = new AmqpChannel(channelNumber, this, callback);
+                _channels[channelNumber] = channel;
 
-            // The channel is registered before its open is sent, so IdlingHandler can find it when
-            // open-ok comes back.
-            _channels[channelNumber] = channel;
-
-            return channel;
+                return channel;
+            }
         }
 
         public AmqpChannel OpenChannel()
@@ -509,6 +519,12 @@ namespace Norvalin.AMQP
                             // event _readyState still reads CONNECTING.
                             _readyState = OPEN;
 
+                            // Channels made before now could not open yet.
+                            foreach (AmqpChannel pending in _channels.Values)
+                            {
+                                pending.OpenChannel();
+                            }
+
                             action.continuation("openOkConnection", new AmqpEventArgs(frame));
                         }
                         else if (frame.methodName == "closeConnection")
@@ -520,6 +536,7 @@ namespace Norvalin.AMQP
                             f1.args = frame.args;
                             this.OnError(f1);
 
+                            CloseOkConnection(null, null);
                             ClosedHandler(this, "", frame, "");
                         }
                     }
@@ -592,7 +609,7 @@ namespace Norvalin.AMQP
             if (_channels.Count != 0)
             {
                 // Keys start at 1, as assigned by OpenChannel.
-                for (int i = 1; i < _channels.Count; i++)
+                for (int i = 1; i <= _channels.Count; i++)
                 {
                     AmqpChannel channel = _channels[i];
                     channel.CloseChannel(0, "", 0, 0);
@@ -663,7 +680,7 @@ namespace Norvalin.AMQP
                 return false;
 
             int oldLimit = b.Limit;
-            b.Limit = s.Length;
+            b.Limit = b.Position + s.Length;
             string compareString = b.GetString(Encoding.UTF8);
             b.Limit = oldLimit;
             
@@ -864,11 +881,13 @@ namespace Norvalin.AMQP
             AmqpBuffer payload = null;
 
             string frameName = "closeOkConnection";
-            string method_id = "1050";
+            string method_id = "1051";
             AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
+            // Written at once: after the broker's close nothing else may go before it, and the
+            // socket is closed right after.
             object[] writeArgs = new object[] { this, method, _id, frameArgs, payload };
-            _asyncClient._EnqueueAction(frameName, new AsyncAction(_Write), writeArgs, callback, error);
+            _Write(this, writeArgs);
 
             return this;
         }

@@ -270,7 +270,8 @@ namespace Norvalin.HTML5
 
         public ByteBuffer Put(byte b)
         {
-            _array[Reserve(1)] = b;
+            int at = Reserve(1);
+            _array[at] = b;
             return this;
         }
 
@@ -281,7 +282,8 @@ namespace Norvalin.HTML5
 
         public ByteBuffer PutBytes(byte[] src, int offset, int length)
         {
-            Buffer.BlockCopy(src, offset, _array, Reserve(length), length);
+            int at = Reserve(length);
+            Buffer.BlockCopy(src, offset, _array, at, length);
             return this;
         }
 

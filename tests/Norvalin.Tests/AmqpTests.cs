@@ -1,0 +1,340 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Text;
+using Norvalin.AMQP;
+using Norvalin.HTML5;
+using Xunit;
+
+namespace Norvalin.Tests
+{
+    public class AmqpTests : IDisposable
+    {
+        // Every event and callback lands here as (name, args), in the order they came.
+        readonly BlockingCollection<Tuple<string, AmqpEventArgs>> _events = new BlockingCollection<Tuple<string, AmqpEventArgs>>();
+        readonly AmqpClient _client = new AmqpClient();
+        static readonly AmqpProperties NoProperties = null;
+        readonly string _queue = "test-" + Guid.NewGuid().ToString("N");
+
+        AmqpEventHandler Record(string name)
+        {
+            return (sender, e) => _events.Add(Tuple.Create(name, e));
+        }
+
+        AmqpEventArgs Expect(string name)
+        {
+            Tuple<string, AmqpEventArgs> next;
+            while (_events.TryTake(out next, Servers.Wait))
+            {
+                if (next.Item1 == name)
+                {
+                    return next.Item2;
+                }
+            }
+            throw new Xunit.Sdk.XunitException("no " + name);
+        }
+
+        AmqpChannel Open()
+        {
+            _client.Connect(Servers.AmqpWebSocket, "/", "guest", "guest", Record("connected"));
+            Expect("connected");
+            AmqpChannel channel = _client.OpenChannel(Record("channelOpened"));
+            Expect("channelOpened");
+            channel.MessageEvent += Record("message");
+            channel.ErrorEvent += Record("channelError");
+            channel.CloseEvent += Record("channelClosed");
+            return channel;
+        }
+
+        static string Text(AmqpEventArgs e)
+        {
+            return Encoding.UTF8.GetString(e.Body.Array(), e.Body.Position, e.Body.Remaining());
+        }
+
+        static ByteBuffer Bytes(string text)
+        {
+            return ByteBuffer.Wrap(Encoding.UTF8.GetBytes(text));
+        }
+
+        public void Dispose()
+        {
+            _client.Disconnect();
+        }
+
+        [Fact]
+        public void ConnectOpensAndDisconnectCloses()
+        {
+            _client.OpenEvent += Record("open");
+            _client.CloseEvent += Record("close");
+            _client.Connect(Servers.AmqpWebSocket, "/", "guest", "guest", Record("connected"));
+            Expect("open");
+            Assert.Equal("openOkConnection", Expect("connected").Type);
+            _client.Disconnect();
+            Expect("close");
+        }
+
+        [Fact]
+        public void WrongPasswordEndsInClose()
+        {
+            _client.ErrorEvent += Record("error");
+            _client.CloseEvent += Record("close");
+            _client.Connect(Servers.AmqpWebSocket, "/", "guest", "wrong", Record("connected"));
+            Expect("close");
+            Assert.DoesNotContain(_events, e => e.Item1 == "connected");
+        }
+
+        [Fact]
+        public void UnknownVirtualHostEndsInErrorAndClose()
+        {
+            _client.ErrorEvent += Record("error");
+            _client.CloseEvent += Record("close");
+            _client.Connect(Servers.AmqpWebSocket, "no-such-vhost", "guest", "guest");
+            AmqpEventArgs error = Expect("error");
+            Assert.Equal((ushort)530, error.Arguments["replyCode"]);
+            Expect("close");
+        }
+
+        [Fact]
+        public void ChannelOpenedBeforeTheConnectionOpensOnceItDoes()
+        {
+            _client.Connect(Servers.AmqpWebSocket, "/", "guest", "guest");
+            AmqpChannel channel = _client.OpenChannel();
+            channel.OpenEvent += Record("channelOpen");
+            Expect("channelOpen");
+        }
+
+        [Fact]
+        public void ChannelFlowAndClose()
+        {
+            AmqpChannel channel = Open();
+            channel.FlowEvent += Record("flow");
+            channel.FlowChannel(true, Record("flowed"));
+            Assert.Equal(true, Expect("flow").Arguments["active"]);
+            Expect("flowed");
+            channel.CloseChannel(200, "bye", 0, 0, Record("closedCallback"));
+            Expect("channelClosed");
+            Expect("closedCallback");
+        }
+
+        [Fact]
+        public void ExchangeDeclareAndDeleteWithAndWithoutNoWait()
+        {
+            AmqpChannel channel = Open();
+            string exchange = _queue + "-x";
+            channel.DeclareExchangeEvent += Record("declared");
+            channel.DeleteExchangeEvent += Record("deleted");
+            channel.DeclareExchange(exchange, "direct", false, false, false, null, Record("declaredCallback"));
+            Expect("declared");
+            Expect("declaredCallback");
+            channel.DeleteExchange(exchange, false, true);
+            channel.DeclareExchange(exchange, "fanout", false, false, true, null);
+            channel.DeleteExchange(exchange, false, false, Record("deletedCallback"));
+            Expect("deleted");
+            Expect("deletedCallback");
+        }
+
+        [Fact]
+        public void QueueDeclareBindUnbindPurgeDeleteCarryReplyFields()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, false, false, false, true, false, null, Record("declared"));
+            AmqpEventArgs declared = Expect("declared");
+            Assert.Equal(_queue, declared.Arguments["queue"]);
+            Assert.Equal(0u, declared.Arguments["messageCount"]);
+
+            channel.BindQueue(_queue, "amq.direct", "key", false, null, Record("bound"));
+            Expect("bound");
+            channel.PublishBasic(Bytes("one"), NoProperties, "amq.direct", "key", false, false);
+            channel.UnbindQueue(_queue, "amq.direct", "key", null, Record("unbound"));
+            Expect("unbound");
+            channel.PublishBasic(Bytes("lost"), NoProperties, "amq.direct", "key", false, false);
+            channel.PurgeQueue(_queue, false, Record("purged"));
+            Assert.Equal(1u, Expect("purged").Arguments["messageCount"]);
+            channel.DeleteQueue(_queue, false, false, false, Record("deleted"));
+            Assert.Equal(0u, Expect("deleted").Arguments["messageCount"]);
+        }
+
+        [Fact]
+        public void PublishConsumeAckCancelCarryBodyDeliveryFieldsAndProperties()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, false, false, true, false, false, null, Record("declared"));
+            Expect("declared");
+            channel.QosBasic(0, 10, false, Record("qos"));
+            Expect("qos");
+            channel.ConsumeBasic(_queue, "tag1", false, false, false, false, null, Record("consuming"));
+            Expect("consuming");
+
+            AmqpProperties properties = new AmqpProperties();
+            properties.Properties["contentType"] = "text/plain";
+            properties.Properties["deliveryMode"] = 2;
+            properties.Properties["correlationId"] = "corr";
+            properties.Properties["timestamp"] = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            Dictionary<string, object> headers = new Dictionary<string, object>();
+            headers["count"] = 7;
+            headers["name"] = "seven";
+            properties.Properties["headers"] = headers;
+            channel.PublishBasic(Bytes("hello"), properties, "", _queue, false, false);
+
+            AmqpEventArgs message = Expect("message");
+            Assert.Equal("deliverBasic", message.Type);
+            Assert.Equal("hello", Text(message));
+            Assert.Equal("tag1", message.Arguments["consumerTag"]);
+            Assert.Equal(false, message.Arguments["redelivered"]);
+            Assert.Equal(_queue, message.Arguments["routingKey"]);
+            Assert.Equal("text/plain", message.Properties["contentType"]);
+            Assert.Equal((byte)2, message.Properties["deliveryMode"]);
+            Assert.Equal("corr", message.Properties["correlationId"]);
+            Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), message.Properties["timestamp"]);
+            Dictionary<string, object> received = (Dictionary<string, object>)message.Properties["headers"];
+            Assert.Equal(7, received["count"]);
+            Assert.Equal("seven", received["name"]);
+
+            channel.AckBasic((long)(ulong)message.Arguments["deliveryTag"], false);
+            channel.CancelEvent += Record("cancelled");
+            channel.CancelBasic("tag1", false);
+            Assert.Equal("tag1", Expect("cancelled").Arguments["consumerTag"]);
+            // Acknowledged, so nothing is left to get once the consumer is gone.
+            channel.GetBasic(_queue, true, Record("empty"));
+            Assert.Equal("getEmptyBasic", Expect("empty").Type);
+        }
+
+        [Fact]
+        public void EmptyAndLargeBodiesArriveWhole()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, false, false, false, true, false, null, Record("declared"));
+            Expect("declared");
+            channel.ConsumeBasic(_queue, "", false, true, false, false, null, Record("consuming"));
+            Expect("consuming");
+            string large = new string('x', 20000);
+            channel.PublishBasic(Bytes(""), NoProperties, "", _queue, false, false);
+            channel.PublishBasic(Bytes(large), NoProperties, "", _queue, false, false);
+            Assert.Equal("", Text(Expect("message")));
+            Assert.Equal(large, Text(Expect("message")));
+        }
+
+        [Fact]
+        public void GetBasicGivesAMessageOrEmpty()
+        {
+            AmqpChannel channel = Open();
+            channel.GetEvent += Record("get");
+            channel.DeclareQueue(_queue, false, false, false, true, false, null, Record("declared"));
+            Expect("declared");
+            channel.PublishBasic(Bytes("got"), NoProperties, "", _queue, false, false);
+            channel.GetBasic(_queue, true, Record("gotCallback"));
+            Assert.Equal("got", Text(Expect("get")));
+            AmqpEventArgs got = Expect("gotCallback");
+            Assert.Equal("getOkBasic", got.Type);
+            Assert.Equal(0u, got.Arguments["messageCount"]);
+            channel.GetBasic(_queue, true, Record("empty"));
+            Assert.Equal("getEmptyBasic", Expect("empty").Type);
+        }
+
+        [Fact]
+        public void RejectAndRecoverRedeliver()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, false, false, false, true, false, null, Record("declared"));
+            Expect("declared");
+            channel.ConsumeBasic(_queue, "", false, false, false, false, null, Record("consuming"));
+            Expect("consuming");
+            channel.PublishBasic(Bytes("again"), NoProperties, "", _queue, false, false);
+            AmqpEventArgs first = Expect("message");
+            Assert.Equal(false, first.Arguments["redelivered"]);
+
+            channel.RejectBasic((long)(ulong)first.Arguments["deliveryTag"], true);
+            AmqpEventArgs second = Expect("message");
+            Assert.Equal("again", Text(second));
+            Assert.Equal(true, second.Arguments["redelivered"]);
+
+            channel.RecoverEvent += Record("recovered");
+            channel.RecoverBasic(true);
+            Expect("recovered");
+            AmqpEventArgs third = Expect("message");
+            Assert.Equal(true, third.Arguments["redelivered"]);
+            Assert.True((ulong)third.Arguments["deliveryTag"] > (ulong)second.Arguments["deliveryTag"]);
+        }
+
+        [Fact]
+        public void RolledBackPublishNeverArrivesCommittedOneDoes()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, false, false, false, true, false, null, Record("declared"));
+            Expect("declared");
+            channel.SelectTransactionEvent += Record("selected");
+            channel.SelectTx();
+            Expect("selected");
+            channel.PublishBasic(Bytes("dropped"), NoProperties, "", _queue, false, false);
+            channel.RollbackTx(Record("rolledBack"));
+            Expect("rolledBack");
+            channel.GetBasic(_queue, true, Record("empty"));
+            Assert.Equal("getEmptyBasic", Expect("empty").Type);
+
+            channel.PublishBasic(Bytes("kept"), NoProperties, "", _queue, false, false);
+            channel.CommitTx(Record("committed"));
+            Expect("committed");
+            channel.GetBasic(_queue, true, Record("got"));
+            Assert.Equal("kept", Text(Expect("got")));
+        }
+
+        [Fact]
+        public void BrokerCloseOfAChannelCarriesReplyCodeAndText()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, true, false, false, false, false, null);
+            AmqpEventArgs error = Expect("channelError");
+            Assert.Equal((ushort)404, error.Arguments["replyCode"]);
+            Assert.Contains(_queue, error.Message);
+            Assert.Equal((ushort)404, Expect("channelClosed").Arguments["replyCode"]);
+
+            // The close was answered, so the connection goes on with a new channel.
+            AmqpChannel next = _client.OpenChannel(Record("nextOpened"));
+            Expect("nextOpened");
+        }
+
+        [Fact]
+        public void FramesSplitAcrossSocketMessagesDecodeWhole()
+        {
+            new AmqpClient();
+            AmqpBuffer written = new AmqpBuffer();
+            written.PutMethodFrame(MethodLookup.LookupMethod("6040"), 3, new object[] { 0, "ex", "key", true, false });
+            Dictionary<string, object> properties = new Dictionary<string, object>();
+            properties["messageId"] = "m1";
+            properties["priority"] = 5;
+            written.PutHeaderFrame(3, 60, 0, 5, properties);
+            written.PutBodyFrame(3, Bytes("hello"));
+            written.Flip();
+            byte[] wire = new byte[written.Remaining()];
+            written.Get(wire);
+
+            // Read it back the way AmqpClient does, one byte a socket message.
+            AmqpBuffer reader = new AmqpBuffer();
+            List<AmqpFrame> frames = new List<AmqpFrame>();
+            foreach (byte b in wire)
+            {
+                reader.Mark();
+                reader.Position = reader.Limit;
+                reader.PutBuffer(ByteBuffer.Wrap(new byte[] { b }));
+                reader.Reset();
+                AmqpFrame frame;
+                while ((frame = reader.GetFrame()) != null)
+                {
+                    frames.Add(frame);
+                }
+                reader.Compact();
+            }
+
+            Assert.Equal(3, frames.Count);
+            Assert.Equal("publishBasic", frames[0].methodName);
+            Assert.Equal(3, frames[0].channel);
+            Assert.Equal("key", frames[0].args[2].value);
+            Assert.Equal(true, frames[0].args[3].value);
+            Assert.Equal(false, frames[0].args[4].value);
+            Assert.Equal("m1", frames[1].contentProperties["messageId"]);
+            Assert.Equal((byte)5, frames[1].contentProperties["priority"]);
+            Assert.Equal(2, frames[1].contentProperties.Count);
+            Assert.Equal("hello", Encoding.UTF8.GetString(frames[2].body.Array(), 0, frames[2].body.Remaining()));
+        }
+    }
+}
