@@ -39,9 +39,8 @@ namespace Norvalin.JMS.Stomp
             get
             {
                 // Hands back the stored array itself when the stream covers all of it, so callers
-                // may share that buffer; otherwise it passes the end index offset + length to
-                // CopyOfRange.
-                return (_offset != 0 || _length != _bytes.Length) ? ArrayUtil.CopyOfRange(_bytes, _offset, _offset + _length) : _bytes;
+                // may share that buffer; otherwise it copies length bytes from offset.
+                return (_offset != 0 || _length != _bytes.Length) ? ArrayUtil.CopyOfRange(_bytes, _offset, _length) : _bytes;
             }
         }
     }

@@ -42,7 +42,7 @@ namespace Norvalin.JMS.Stomp
 			_buffer.Mark();
 		}
 
-		public bool Writable
+		public override bool Writable
 		{
 			set
 			{
@@ -77,7 +77,7 @@ namespace Norvalin.JMS.Stomp
 			}
 		}
 
-		public void ClearBody()
+		public override void ClearBody()
 		{
 			base.ClearBody();
 			_buffer = ByteBuffer.Allocate(128);
@@ -259,8 +259,11 @@ namespace Norvalin.JMS.Stomp
 
 		public void Reset()
 		{
-			// The limit is left unchanged, so reading after this stops where the last flip left
-			// it.
+			// A body still being written is flipped, so reading stops at its end.
+			if (_writable)
+			{
+				_buffer.Flip();
+			}
 			_buffer.Position = 0;
 			_writable = false;
 		}
@@ -289,7 +292,7 @@ namespace Norvalin.JMS.Stomp
 
 			// Copies offset to offset+length; bad bounds throw from the copy before anything is
 			// written.
-			byte[] bytes = ArrayUtil.CopyOfRange(b, offset, offset + length);
+			byte[] bytes = ArrayUtil.CopyOfRange(b, offset, length);
 			_buffer.PutBytes(bytes);
 		}
 		
@@ -434,7 +437,7 @@ namespace Norvalin.JMS.Stomp
 			_buffer.Position = _buffer.Position + newLength;
 		}
 
-		public byte[] BodyAsBytes
+		public override byte[] BodyAsBytes
 		{
 			get
 			{

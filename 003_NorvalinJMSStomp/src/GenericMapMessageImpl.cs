@@ -259,7 +259,7 @@ namespace Norvalin.JMS.Stomp
         {
             // Only the given slice is copied, so later changes to the caller's array do not alter
             // the entry.
-            SetItem(name, ArrayUtil.CopyOfRange(value, offset, offset + length));
+            SetItem(name, ArrayUtil.CopyOfRange(value, offset, length));
         }
 
         public bool ItemExists(String name)
@@ -410,9 +410,6 @@ namespace Norvalin.JMS.Stomp
                     byte[] keyBytes = new byte[keyLength];
                     frameBody.GetBytes(keyBytes, 0, keyLength);
 
-                    //move the position
-                    frameBody.Position += keyLength;
-
                     //convert key byte array to key string
                     String key = UTF_8.GetString(keyBytes, 0, keyLength);
 
@@ -436,9 +433,6 @@ namespace Norvalin.JMS.Stomp
 
                         //convert encoded data byte array to the corresponding value
                         value = dataType.AsObject(bytes);
-
-                        //move the position
-                        frameBody.Position += length; ;
                     }
                     //set the key value pair
                     m.Put(key, value);

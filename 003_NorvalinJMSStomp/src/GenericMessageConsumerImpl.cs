@@ -85,6 +85,9 @@ namespace Norvalin.JMS.Stomp
             if (_consumerState.TransitionIf(ConsumerState.STARTED, ConsumerState.CLOSING))
             {
                 CheckDestinationValid();
+                // Closing the queues first wakes a Receive that holds the semaphore.
+                _messageQueue.Close();
+                _recoveredMessageQueue.Close();
                 IGenericMessageConsumer consumer = this;
                 // Cleanup runs under the message semaphore so it does not overlap delivery or
                 // receive.
@@ -148,14 +151,13 @@ namespace Norvalin.JMS.Stomp
             set
             {
                 IMessageListener messageListener = value;
-
-                //clearing the queue because if there are messages present in the queue,then these will havve to be sent to the 
-                //message listener
-                this._messageQueue.Clear();
-                this._recoveredMessageQueue.Clear();
-
-                //resetting the message listener
                 this._messageListener = messageListener;
+                // messages already queued go to the new listener, recovered ones first
+                IGenericMessage queued;
+                while (messageListener != null && (queued = _recoveredMessageQueue.ReceiveNoWait()) != null)
+                    processMessageInternal(queued, true);
+                while (messageListener != null && (queued = _messageQueue.ReceiveNoWait()) != null)
+                    processMessageInternal(queued, false);
             }
         }
 
@@ -283,7 +285,8 @@ namespace Norvalin.JMS.Stomp
 			{
 				try
 				{
-					IGenericMessage message = _outer.RetrieveFromQueue(_timeout);
+					// JMS reads a timeout of 0 as no timeout at all.
+					IGenericMessage message = _outer.RetrieveFromQueue(_timeout == 0 ? -1 : _timeout);
 					if (message != null)
 					{
 						_outer.ProcessMessageConsumed(message); // remove the message from the messageToConsume list

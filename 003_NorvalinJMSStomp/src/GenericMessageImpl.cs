@@ -390,7 +390,7 @@ namespace Norvalin.JMS.Stomp
 			}
 		}
 
-		public bool Writable
+		public virtual bool Writable
 		{
 			set
 			{

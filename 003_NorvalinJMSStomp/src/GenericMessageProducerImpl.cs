@@ -123,20 +123,13 @@ namespace Norvalin.JMS.Stomp {
 			CheckDestinationValid(destination);
 			message.JMSDestination = destination;
 
-			// Delivery mode 2 and priority 4 match the field defaults, so those values leave the
-			// message's own settings untouched.
-			if (deliveryMode != 2)
-				message.JMSDeliveryMode = deliveryMode;
-
-			if (priority != 4)
-				message.JMSPriority = priority;
-
-			// The time to live is stored as the expiration unchanged, so 0 stays 0.
-			message.JMSExpiration = timeToLive;
+			message.JMSDeliveryMode = deliveryMode;
+			message.JMSPriority = priority;
 
 			long currentTime = KZSystem.CurrentTimeMillis();
-			if (!_disableMessageTimestamp)
-				message.JMSTimestamp = currentTime;
+			// A time to live of 0 means the message never expires.
+			message.JMSExpiration = timeToLive == 0 ? 0 : currentTime + timeToLive;
+			message.JMSTimestamp = _disableMessageTimestamp ? 0 : currentTime;
 
 			if (_disableMessageID)
 				((IGenericMessage) message).DisableMessageID = true;

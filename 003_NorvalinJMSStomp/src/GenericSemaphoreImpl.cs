@@ -20,16 +20,16 @@ namespace Norvalin.JMS.Stomp {
 
 		public bool Acquire(IGenericSemaphoreListener listener) {
 			System.Diagnostics.Debug.Assert(listener != null);
-			if (Acquire()) {
-				listener.WhenAcquired(this);
-				return true;
-			} else {
-				// A listener that fails to acquire is queued; it runs later from the thread that
-				// calls Release.
-				if (listener != null)
+			// A listener that fails to acquire is queued; it runs later from the thread that
+			// calls Release. The queue's lock keeps a Release from missing it.
+			lock (_listeners) {
+				if (!Acquire()) {
 					_listeners.Enqueue(listener);
-				return false;
+					return false;
+				}
 			}
+			listener.WhenAcquired(this);
+			return true;
 		}
 
 		public void Release() {
@@ -37,12 +37,15 @@ namespace Norvalin.JMS.Stomp {
 				throw new InvalidOperationException("Invalid semaphore state");
 			// Ownership passes straight to the next listener, so the lock stays set and no new
 			// caller can slip in between.
-			if (_listeners.Count != 0) {
-				IGenericSemaphoreListener listener = _listeners.Dequeue();
-				listener.WhenAcquired(this);
-			} else {
-				_locked.Set(false);
+			IGenericSemaphoreListener listener;
+			lock (_listeners) {
+				if (_listeners.Count == 0) {
+					_locked.Set(false);
+					return;
+				}
+				listener = _listeners.Dequeue();
 			}
+			listener.WhenAcquired(this);
 		}
 
 		public bool IsLocked() {

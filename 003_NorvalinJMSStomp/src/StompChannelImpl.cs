@@ -3,26 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 
-#if ADOBE
-using Norvalin.Adobe.Security;
-using Norvalin.Core;
-using Norvalin.Core.Configuration;
-using Norvalin.Core.Http;
-using Norvalin.Core.Service;
-using Norvalin.Core.Util;
-using Norvalin.Core.Util.Buffer;
-#else
-using Norvalin.Gateway.Management.System;
-using Norvalin.Net.Configuration;
-using Norvalin.Net.Http;
-using Norvalin.Net.Service;
-using Norvalin.Net.Util;
-using Norvalin.Net.Util.Buffer;
-using Norvalin.Net.Ws;
-using Norvalin.Security.Encoding;
-using Norvalin.Common.Util;
-using Norvalin.Management.Directory;
-#endif
 
 using Int8Array = System.Byte;
 using Norvalin.HTML5;
@@ -166,6 +146,48 @@ namespace Norvalin.JMS.Stomp
                     HandleException(e);
                 }
             }
+            else
+            {
+                _reconnecting = false;
+                _listener.OnReconnectFailed();
+                HandleClose();
+            }
+        }
+
+        /// <summary>
+        /// The socket closed. A connected channel whose socket dropped without a DISCONNECT
+        /// reconnects when a reconnect delay is set; a failed attempt tries again.
+        /// </summary>
+        public void OnClose()
+        {
+            int oldState = _channelState.TransitionTo(ChannelState.CLOSED);
+            _channel = null;
+            if (_reconnecting)
+            {
+                ScheduleReconnect(_properties._reconnectDelay);
+            }
+            else if (oldState == ChannelState.CONNECTED && _connectedFrameReceived && !_serverDisconnecting && _properties._reconnectDelay > 0)
+            {
+                _reconnecting = true;
+                _reconnectAttemptsRemaining = _properties._reconnectAttemptsMax;
+                _listener.OnDropped();
+                ScheduleReconnect(_properties._reconnectInitialDelay);
+            }
+            else
+            {
+                if (_serverDisconnecting)
+                {
+                    _listener.OnGatewayDisconnected();
+                }
+                HandleClose();
+            }
+        }
+
+        private void ScheduleReconnect(int delay)
+        {
+            Thread_1 reconnect = new Thread_1(this, _properties);
+            reconnect._delay = delay;
+            reconnect.Start();
         }
 
         public void OnMessage(ByteBuffer buffer)
@@ -329,11 +351,23 @@ namespace Norvalin.JMS.Stomp
                 _properties = properties;
             }
 
+            /// <summary>
+            /// The gateway closes the socket after DISCONNECT; one still open after the shutdown
+            /// delay is closed here.
+            /// </summary>
             public void Run()
             {
-                if (_channel != null)
+                lock (_channel._channelState)
                 {
-                    _channel.Close();
+                    if (_channel._channelState.State != ChannelState.CLOSED)
+                    {
+                        _channel._channelState.Wait(_properties._shutdownDelay);
+                    }
+                }
+                IGenericChannel socket = _channel._channel;
+                if (socket != null)
+                {
+                    socket.Close();
                 }
             }
         }
@@ -405,6 +439,7 @@ namespace Norvalin.JMS.Stomp
 
             public void Run()
             {
+                Thread.Sleep(_properties._connectionTimeout);
                 _channel.CheckConnection();
             }
 
@@ -455,6 +490,7 @@ namespace Norvalin.JMS.Stomp
         {
             private StompChannelImpl _outer;
             private StompConnectionProperties _properties;
+            internal int _delay;
 
             internal Thread_1(StompChannelImpl outer, StompConnectionProperties properties)
             {
@@ -462,8 +498,9 @@ namespace Norvalin.JMS.Stomp
                 this._properties = properties;
             }
 
-            public void Run()
+            public override void Run()
             {
+                Thread.Sleep(_delay);
                 _outer.AttemptReconnect();
             }
         }

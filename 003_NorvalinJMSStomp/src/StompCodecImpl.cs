@@ -151,7 +151,15 @@ namespace Norvalin.JMS.Stomp
 				StompFrame.EKind kind = (StompFrame.EKind)Enum.Parse(typeof(StompFrame.EKind), command, true);
 				if (kind == StompFrame.EKind.MESSAGE || kind == StompFrame.EKind.SEND) 
 				{
-					propertiesContent = DecodePropertiesContent(_readBuffer);
+					try
+					{
+						propertiesContent = DecodePropertiesContent(_readBuffer);
+					}
+					catch (IndexOutOfRangeException)
+					{
+						// The block has not all arrived yet
+						break;
+					}
 				}
 				
 				ByteBuffer body = null;
@@ -195,12 +203,11 @@ namespace Norvalin.JMS.Stomp
 				StompFrame frame = new StompFrame(fk);
 				frame.Headers = headers;
 				frame.PropertiesContent = propertiesContent;
-				// Copy the body so the frame does not share the read buffer,
-				// since ByteBuffer has no duplicate method
+				// Copy the body so the frame does not share the read buffer
 				int pos = body.Position;
 				int rem = body.Remaining();
 				byte[] buff = new byte[rem];
-				System.Array.Copy(body.Array(), pos, buff, 0, pos + rem);
+				System.Array.Copy(body.Array(), pos, buff, 0, rem);
 				frame.Body = new ByteBuffer(buff);
 				
 				_listener.OnFrame(frame);
@@ -357,6 +364,10 @@ namespace Norvalin.JMS.Stomp
 			if (length == 0)
 			{
 				return null;
+			}
+			if (length > buf.Remaining())
+			{
+				throw new IndexOutOfRangeException("Properties content not all received");
 			}
 
 			StompPropertiesContent propertiesContent = new StompPropertiesContent();

@@ -242,7 +242,10 @@ namespace Norvalin.JMS.Stomp
 			{
 				HandleException(new IllegalStateException("Connection failed without connect future"));
 			}
-			_connectFuture.ThrowException(new JMSSecurityException("Authentication failed"));
+			else
+			{
+				_connectFuture.ThrowException(new JMSSecurityException("Authentication failed"));
+			}
 		}
 		
 		public void OnConnectionFailed(string errorMessage)
@@ -251,7 +254,10 @@ namespace Norvalin.JMS.Stomp
 			{
                 HandleException(new IllegalStateException("Connection failed without connect future"));
 			}
-			_connectFuture.ThrowException(new ConnectionFailedException(errorMessage));
+			else
+			{
+				_connectFuture.ThrowException(new ConnectionFailedException(errorMessage));
+			}
 		}
 		
 		public void OnBrokerConnectionInterrupted()

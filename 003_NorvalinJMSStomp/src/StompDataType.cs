@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Norvalin.Chai;
 
@@ -305,19 +306,16 @@ namespace Norvalin.JMS.Stomp
             }
 
             /// <summary>
-            /// Text form from ToString, which follows the current culture, so the reading side must
-            /// parse with the same culture.
+            /// Numbers go as text in the invariant culture, whatever the machine's culture.
             /// </summary>
             public override byte[] AsBytes(object value)
             {
-                return UTF_8.GetBytes(value.ToString());
+                return UTF_8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
 
             public override object AsObject(byte[] value)
             {
-                // Double.Parse uses the current culture, so text such as "1,5" is read differently
-                // depending on locale.
-                return Double.Parse(UTF_8.GetString(value, 0, value.Length));
+                return Double.Parse(UTF_8.GetString(value, 0, value.Length), CultureInfo.InvariantCulture);
             }
         }
 
@@ -330,12 +328,12 @@ namespace Norvalin.JMS.Stomp
 
             public override byte[] AsBytes(object value)
             {
-                return UTF_8.GetBytes(value.ToString());
+                return UTF_8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
 
             public override object AsObject(byte[] value)
             {
-                return Single.Parse(UTF_8.GetString(value, 0, value.Length));
+                return Single.Parse(UTF_8.GetString(value, 0, value.Length), CultureInfo.InvariantCulture);
             }
         }
 
@@ -348,12 +346,12 @@ namespace Norvalin.JMS.Stomp
 
             public override byte[] AsBytes(object value)
             {
-                return UTF_8.GetBytes(value.ToString());
+                return UTF_8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
 
             public override object AsObject(byte[] value)
             {
-                return Int32.Parse(UTF_8.GetString(value, 0, value.Length));
+                return Int32.Parse(UTF_8.GetString(value, 0, value.Length), CultureInfo.InvariantCulture);
             }
         }
 
@@ -366,12 +364,12 @@ namespace Norvalin.JMS.Stomp
 
             public override byte[] AsBytes(object value)
             {
-                return UTF_8.GetBytes(value.ToString());
+                return UTF_8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
 
             public override object AsObject(byte[] value)
             {
-                return Int64.Parse(UTF_8.GetString(value, 0, value.Length));
+                return Int64.Parse(UTF_8.GetString(value, 0, value.Length), CultureInfo.InvariantCulture);
             }
         }
 
@@ -419,12 +417,12 @@ namespace Norvalin.JMS.Stomp
             /// </summary>
             public override byte[] AsBytes(object value)
             {
-                return UTF_8.GetBytes(value.ToString());
+                return UTF_8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
 
             public override object AsObject(byte[] value)
             {
-                return Int16.Parse(UTF_8.GetString(value, 0, value.Length));
+                return Int16.Parse(UTF_8.GetString(value, 0, value.Length), CultureInfo.InvariantCulture);
             }
         }
 

@@ -1,0 +1,9 @@
+namespace Norvalin.JMS.Stomp
+{
+    /// <summary>
+    /// Marks a factory that a naming directory may store.
+    /// </summary>
+    public interface JndiReferenceable
+    {
+    }
+}
