@@ -148,14 +148,8 @@ namespace Norvalin.JMS.Stomp
 			{
 				throw new MessageEOFException("Reached end of BytesMessage");
 			}
-			int value = _buffer.GetUnsignedShort();
-			
-			byte[] b = new byte[2];
-			// The char is split into low byte first before decoding; what character results
-			// depends on StringUtil.FromBytes.
-			b[0] = (byte)(value & 255);
-			b[1] = (byte)((value >> 8) & 255);
-			return StringUtil.FromBytes(b)[0];
+			// WriteChar puts the char as a big-endian short.
+			return (char)_buffer.GetUnsignedShort();
 		}
 
 		public double ReadDouble()

@@ -257,7 +257,17 @@ namespace Norvalin.JMS.Stomp
             {
                 future = _receipts[receiptID];
             }
-            future.Await();
+            try
+            {
+                future.Await();
+            }
+            finally
+            {
+                lock (_receipts)
+                {
+                    _receipts.Remove(receiptID);
+                }
+            }
         }
 
         public override void ProcessReceipt(IGenericReceipt receipt)
@@ -274,10 +284,7 @@ namespace Norvalin.JMS.Stomp
             GenericVoidFuture future;
             lock (_receipts)
             {
-                if (_receipts.TryGetValue(receipt.ReceiptID, out future))
-                {
-                    _receipts.Remove(receipt.ReceiptID);
-                }
+                _receipts.TryGetValue(receipt.ReceiptID, out future);
             }
             if (future != null)
             {
@@ -294,7 +301,6 @@ namespace Norvalin.JMS.Stomp
             lock (_receipts)
             {
                 pending = new List<GenericVoidFuture>(_receipts.Values);
-                _receipts.Clear();
             }
             foreach (GenericVoidFuture future in pending)
             {

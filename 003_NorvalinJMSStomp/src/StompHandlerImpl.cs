@@ -198,8 +198,8 @@ namespace Norvalin.JMS.Stomp
             message._redelivered = "true".Equals(frame.GetHeader("redelivered"));
             message._deliveryMode = "false".Equals(frame.GetHeader("persistent")) ? IDeliveryMode_Fields.NON_PERSISTENT : IDeliveryMode_Fields.PERSISTENT;
             message._priority = ParseOr(frame.GetHeader("priority"), 4);
-            message.JMSExpiration = ParseOr(frame.GetHeader("expires"), 0);
-            message._timestamp = ParseOr(frame.GetHeader("timestamp"), 0);
+            message.JMSExpiration = ParseOr(frame.GetHeader("expires"), 0L);
+            message._timestamp = ParseOr(frame.GetHeader("timestamp"), 0L);
             message.PropertiesContent = frame.PropertiesContent;
             message._writableProperties = false;
             return message;

@@ -15,6 +15,8 @@ namespace Norvalin.Tests
         public static string AmqpWebSocket { get { return "ws://127.0.0.1:" + Port("NORVALIN_AMQP_WS_PORT", "15673"); } }
         public static string StompWebSocket { get { return "ws://127.0.0.1:" + Port("NORVALIN_STOMP_WS_PORT", "15674") + "/ws"; } }
 
+        public static Uri Gateway { get { return new Uri("ws://127.0.0.1:" + Port("NORVALIN_GATEWAY_PORT", "61614") + "/"); } }
+
         public static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     }
 }
