@@ -22,6 +22,8 @@ namespace StompGateway
 
         static void Main()
         {
+            // Each connection's writes wait on its socket; enough pool threads keep them from queueing.
+            ThreadPool.SetMinThreads(64, 64);
             string port = Setting("NORVALIN_GATEWAY_PORT", "61614");
             Gateway gateway = new Gateway(Setting("NORVALIN_GATEWAY_LOGIN", "guest"), Setting("NORVALIN_GATEWAY_PASSWORD", "guest"));
             HttpListener listener = new HttpListener();

@@ -37,23 +37,15 @@ namespace Norvalin.Chai
 		}
 		
 		/// <summary>
-		/// Queues work on the thread pool instead of creating a Thread; calling Start twice runs
-		/// the work twice.
+		/// Runs the work on a thread of its own, as a Java thread does, so work that blocks for
+		/// long does not hold a pool thread; calling Start twice runs the work twice.
 		/// </summary>
 		public void Start()
 		{
-			// Spawn this thread and leave
-			if(!ThreadPool.QueueUserWorkItem(
-				delegate(object state)
-				{
-					runnable.Run();
-				}
-				))
-				
-			{
-				throw new Exception("Thread cannot be started");
-			}
-			
+			Thread thread = new Thread(delegate() { runnable.Run(); });
+			thread.IsBackground = true;
+			thread.Name = name;
+			thread.Start();
 		}
 		
 		public virtual void Run()
