@@ -16,12 +16,17 @@ namespace Norvalin.Tests
         readonly List<IConnection> _connections = new List<IConnection>();
         readonly string _name = "test-" + Guid.NewGuid().ToString("N");
 
-        IConnection Connect(string clientID = null)
+        IConnection Connect(string clientID = null, StompConnectionFactory factory = null)
         {
-            IConnection connection = new StompConnectionFactory(Servers.Gateway).CreateConnection("guest", "guest", clientID);
+            IConnection connection = (factory ?? new StompConnectionFactory(Servers.Gateway)).CreateConnection("guest", "guest", clientID);
             _connections.Add(connection);
             connection.Start();
             return connection;
+        }
+
+        static string TextOf(IMessage message)
+        {
+            return message == null ? null : ((ITextMessage)message).Text;
         }
 
         class Listener : IMessageListener
@@ -262,6 +267,278 @@ namespace Norvalin.Tests
             Assert.Equal(new byte[] { 3, 4 }, gotMap.GetBytes("part"));
             Assert.Equal("object", gotMap.GetObject("o"));
             Assert.True(gotMap.ItemExists("t"));
+        }
+
+        [Fact]
+        public void CommitDeliversSendsRollbackDropsThemAndRedeliversReceived()
+        {
+            ISession transacted = Connect().CreateSession(true, ISession_Fields.SESSION_TRANSACTED);
+            IQueue queue = transacted.CreateQueue(_name);
+            IMessageProducer producer = transacted.CreateProducer(queue);
+            IMessageConsumer observer = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE).CreateConsumer(queue);
+
+            producer.Send(transacted.CreateTextMessage("dropped"));
+            transacted.Rollback();
+            producer.Send(transacted.CreateTextMessage("kept"));
+            Assert.Null(observer.Receive(300));
+            transacted.Commit();
+            Assert.Equal("kept", TextOf(observer.Receive(10000)));
+            Assert.Null(observer.Receive(300));
+
+            IQueue inbound = transacted.CreateQueue(_name + "-in");
+            Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE).CreateProducer(inbound).Send(transacted.CreateTextMessage("work"));
+            IMessageConsumer consumer = transacted.CreateConsumer(inbound);
+            Assert.False(consumer.Receive(10000).JMSRedelivered);
+            transacted.Rollback();
+            IMessage again = consumer.Receive(10000);
+            Assert.Equal("work", TextOf(again));
+            Assert.True(again.JMSRedelivered);
+            transacted.Commit();
+            consumer.Close();
+            Assert.Null(transacted.CreateConsumer(inbound).Receive(300));
+        }
+
+        [Fact]
+        public void ClientAcknowledgeRecoverAndIndividualAcknowledge()
+        {
+            IConnection connection = Connect();
+            ISession client = connection.CreateSession(false, ISession_Fields.CLIENT_ACKNOWLEDGE);
+            IQueue queue = client.CreateQueue(_name);
+            IMessageProducer producer = client.CreateProducer(queue);
+            IMessageConsumer consumer = client.CreateConsumer(queue);
+            producer.Send(client.CreateTextMessage("a"));
+            producer.Send(client.CreateTextMessage("b"));
+            Assert.Equal("a", TextOf(consumer.Receive(10000)));
+            Assert.Equal("b", TextOf(consumer.Receive(10000)));
+            client.Recover();
+            IMessage first = consumer.Receive(10000);
+            Assert.Equal("a", TextOf(first));
+            Assert.True(first.JMSRedelivered);
+            Assert.Equal("b", TextOf(consumer.Receive(10000)));
+            first.Acknowledge();
+            client.Close();
+            ISession check = connection.CreateSession(false, ISession_Fields.CLIENT_ACKNOWLEDGE);
+            Assert.Null(check.CreateConsumer(queue).Receive(300));
+            check.Close();
+
+            ISession individual = connection.CreateSession(false, 10);
+            IMessageProducer sender = individual.CreateProducer(queue);
+            IMessageConsumer receiver = individual.CreateConsumer(queue);
+            sender.Send(individual.CreateTextMessage("x"));
+            sender.Send(individual.CreateTextMessage("y"));
+            receiver.Receive(10000);
+            receiver.Receive(10000).Acknowledge();
+            individual.Close();
+            IMessage left = connection.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE).CreateConsumer(queue).Receive(10000);
+            Assert.Equal("x", TextOf(left));
+            Assert.True(left.JMSRedelivered);
+        }
+
+        [Fact]
+        public void StoppedConnectionDeliversNothingUntilStart()
+        {
+            IConnection connection = Connect();
+            ISession session = connection.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IQueue queue = session.CreateQueue(_name);
+            Listener listener = new Listener();
+            session.CreateConsumer(queue).MessageListener = listener;
+            connection.Stop();
+            Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE).CreateProducer(queue).Send(session.CreateTextMessage("held"));
+            IMessage early;
+            Assert.False(listener.Messages.TryTake(out early, 500));
+            connection.Start();
+            Assert.Equal("held", TextOf(listener.Next()));
+        }
+
+        [Fact]
+        public void ClosingAConsumerReleasesABlockedReceive()
+        {
+            ISession session = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IMessageConsumer consumer = session.CreateConsumer(session.CreateQueue(_name));
+            IMessage received = session.CreateTextMessage("not yet");
+            Thread receiver = new Thread(() => received = consumer.Receive());
+            receiver.Start();
+            Thread.Sleep(300);
+            consumer.Close();
+            Assert.True(receiver.Join(Servers.Wait));
+            Assert.Null(received);
+        }
+
+        [Fact]
+        public void TemporaryQueueServesAsReplyToUntilDeleted()
+        {
+            ISession requester = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            ISession responder = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IQueue service = requester.CreateQueue(_name);
+            ITemporaryQueue replies = requester.CreateTemporaryQueue();
+            IMessageConsumer replyConsumer = requester.CreateConsumer(replies);
+
+            ITextMessage request = requester.CreateTextMessage("ping");
+            request.JMSReplyTo = replies;
+            requester.CreateProducer(service).Send(request);
+            IMessage served = responder.CreateConsumer(service).Receive(10000);
+            IMessageProducer answer = responder.CreateProducer(null);
+            answer.Send(served.JMSReplyTo, responder.CreateTextMessage("pong"));
+            Assert.Equal("pong", TextOf(replyConsumer.Receive(10000)));
+
+            ITemporaryTopic topic = requester.CreateTemporaryTopic();
+            topic.Delete();
+            replyConsumer.Close();
+            replies.Delete();
+            Assert.Throws<InvalidDestinationException>(() => requester.CreateProducer(replies).Send(requester.CreateTextMessage("late")));
+        }
+
+        [Fact]
+        public void DurableSubscriberGetsWhatWasSentWhileClosedUntilUnsubscribed()
+        {
+            ISession subscriber = Connect("client-" + _name).CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            ITopic topic = subscriber.CreateTopic(_name);
+            ISession publisher = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IMessageProducer producer = publisher.CreateProducer(topic);
+
+            subscriber.CreateDurableSubscriber(topic, "durable").Close();
+            producer.Send(publisher.CreateTextMessage("while away"));
+            ITopicSubscriber again = subscriber.CreateDurableSubscriber(topic, "durable");
+            Assert.Equal("while away", TextOf(again.Receive(10000)));
+            again.Close();
+            subscriber.Unsubscribe("durable");
+            producer.Send(publisher.CreateTextMessage("after unsubscribe"));
+            Assert.Null(subscriber.CreateDurableSubscriber(topic, "durable").Receive(300));
+        }
+
+        [Fact]
+        public void SelectorsAndNoLocalChooseWhatArrives()
+        {
+            IConnection local = Connect();
+            ISession session = local.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IQueue queue = session.CreateQueue(_name);
+            IMessageConsumer selective = session.CreateConsumer(queue, "color = 'red' AND (size > 3 OR JMSType = 'big') AND NOT flag");
+            IMessageProducer producer = session.CreateProducer(queue);
+            foreach (object[] values in new[] { new object[] { "red", 5, "small" }, new object[] { "blue", 9, "big" }, new object[] { "red", 1, "big" }, new object[] { "red", 1, "small" } })
+            {
+                ITextMessage message = session.CreateTextMessage(values[0] + "/" + values[1] + "/" + values[2]);
+                message.SetStringProperty("color", (string)values[0]);
+                message.SetIntProperty("size", (int)values[1]);
+                message.SetBooleanProperty("flag", false);
+                message.JMSType = (string)values[2];
+                producer.Send(message);
+            }
+            Assert.Equal("red/5/small", TextOf(selective.Receive(10000)));
+            Assert.Equal("red/1/big", TextOf(selective.Receive(10000)));
+            Assert.Null(selective.Receive(300));
+
+            ITopic topic = session.CreateTopic(_name);
+            IMessageConsumer notMine = session.CreateConsumer(topic, null, true);
+            session.CreateProducer(topic).Send(session.CreateTextMessage("mine"));
+            ISession other = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            other.CreateProducer(topic).Send(other.CreateTextMessage("theirs"));
+            Assert.Equal("theirs", TextOf(notMine.Receive(10000)));
+            Assert.Null(notMine.Receive(300));
+        }
+
+        /// <summary>
+        /// Makes real socket channels to the gateway, or to a given place, and can drop the last.
+        /// </summary>
+        class DroppableChannels : IGenericChannelFactory
+        {
+            public Uri Target = Servers.Gateway;
+            public IGenericChannel Last;
+
+            public IGenericChannel CreateChannel(IGenericChannelListener listener)
+            {
+                ByteSocketChannel channel = new ByteSocketChannel(Target);
+                channel.Listener = listener;
+                Last = channel;
+                return channel;
+            }
+        }
+
+        static JMSException Next(Exceptions exceptions)
+        {
+            JMSException next;
+            return exceptions.Seen.TryTake(out next, Servers.Wait) ? next : null;
+        }
+
+        [Fact]
+        public void DroppedSocketReconnectsOrReportsTheFailure()
+        {
+            StompConnectionProperties properties = new StompConnectionProperties();
+            properties._reconnectInitialDelay = 100;
+            properties._reconnectDelay = 100;
+            properties._reconnectAttemptsMax = 2;
+            DroppableChannels channels = new DroppableChannels();
+            StompConnectionFactory factory = new StompConnectionFactory(Servers.Gateway, properties);
+            factory.ChannelFactory = channels;
+            IConnection connection = Connect(null, factory);
+            Exceptions exceptions = new Exceptions();
+            connection.ExceptionListener = exceptions;
+
+            channels.Last.Close();
+            Assert.IsType<ConnectionDroppedException>(Next(exceptions));
+            Assert.IsType<ConnectionRestoredException>(Next(exceptions));
+
+            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            channels.Target = new Uri("ws://127.0.0.1:" + ((IPEndPoint)unused.LocalEndpoint).Port + "/");
+            unused.Stop();
+            channels.Last.Close();
+            Assert.IsType<ConnectionDroppedException>(Next(exceptions));
+            Assert.IsType<ReconnectFailedException>(Next(exceptions));
+        }
+
+        /// <summary>
+        /// A channel that answers CONNECT itself and lets the test feed in what the gateway says.
+        /// </summary>
+        class FedChannel : IGenericChannel, IGenericChannelFactory
+        {
+            IGenericChannelListener _listener;
+
+            public IGenericChannel CreateChannel(IGenericChannelListener listener)
+            {
+                _listener = listener;
+                return this;
+            }
+
+            public void Connect()
+            {
+                _listener.OnOpen();
+            }
+
+            public void Close()
+            {
+                _listener.OnClose();
+            }
+
+            public void Send(Norvalin.HTML5.ByteBuffer buffer)
+            {
+                if (Norvalin.JMS.Util.ByteBufferUtils.AsString(buffer).StartsWith("CONNECT\n"))
+                {
+                    Feed("CONNECTED\n\n\0");
+                }
+            }
+
+            public void Feed(string frame)
+            {
+                _listener.OnMessage(Norvalin.JMS.Util.ByteBufferUtils.AsByteBuffer(frame));
+            }
+        }
+
+        [Fact]
+        public void GatewayDisconnectedAndErrorReachTheExceptionListener()
+        {
+            FedChannel channel = new FedChannel();
+            StompConnectionFactory factory = new StompConnectionFactory(Servers.Gateway);
+            factory.ChannelFactory = channel;
+            IConnection connection = factory.CreateConnection("guest", "guest");
+            Exceptions exceptions = new Exceptions();
+            connection.ExceptionListener = exceptions;
+
+            channel.Feed("DISCONNECTED\nkeep-alive:true\n\n\0");
+            Assert.IsType<ConnectionInterruptedException>(Next(exceptions));
+            channel.Feed("CONNECTED\n\n\0");
+            Assert.IsType<ConnectionRestoredException>(Next(exceptions));
+            channel.Feed("ERROR\nmessage:broker trouble\n\n\0");
+            Assert.Equal("broker trouble", Next(exceptions).Message);
         }
     }
 }
