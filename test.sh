@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
-# Builds every project and runs all the tests; the last line counts them.
+# Starts the servers if they are not up, builds every project and runs all the tests; the last
+# line counts them. A test that hangs is stopped after two minutes.
 cd "$(dirname "$0")"
+bash servers.sh >/dev/null || exit 1
 rm -rf tests/results
 dotnet build Norvalin.slnx -nologo -v q || exit 1
-dotnet test tests/Norvalin.Tests --no-build -nologo --logger "trx;LogFileName=results.trx" --results-directory tests/results
+dotnet test tests/Norvalin.Tests --no-build -nologo --logger "trx;LogFileName=results.trx" --results-directory tests/results --blame-hang-timeout 120s
 status=$?
 python3 - <<'PY'
 import glob, re
