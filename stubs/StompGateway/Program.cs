@@ -174,6 +174,9 @@ namespace StompGateway
             catch (Exception)
             {
             }
+            // The client waits for the TCP connection to end after the closing handshake.
+            connection.Socket.Dispose();
+            context.Response.Abort();
         }
 
         /// <summary>
