@@ -501,7 +501,11 @@ namespace Norvalin.JMS.Stomp
             public override void Run()
             {
                 Thread.Sleep(_delay);
-                _outer.AttemptReconnect();
+                // Close stops the reconnecting in between attempts.
+                if (_outer._reconnecting)
+                {
+                    _outer.AttemptReconnect();
+                }
             }
         }
     }
