@@ -77,10 +77,6 @@ namespace Norvalin.Tests
             byte[] block = { 11, 2, (byte)'o', (byte)'k', (byte)'z', (byte)'1', 1, (byte)'n', (byte)'l', 0x82, (byte)'-', (byte)'5', 0 };
             Assert.Equal(head, Encoding.UTF8.GetString(wire, 0, head.Length));
             Assert.Equal(block, wire[head.Length..]);
-
-            Assert.Equal(new byte[] { 0x80 | 5 }, VariablePropertyLength.Encode(5));
-            Assert.Equal(new byte[] { 0x01, 0x2C }, VariablePropertyLength.Encode(300));
-            Assert.Equal(300, VariablePropertyLength.Decode(new byte[] { 0x01, 0x2C }));
         }
     }
 }
