@@ -172,23 +172,25 @@ namespace Norvalin.JMS.Stomp
         public ITemporaryQueue CreateTemporaryQueue()
         {
             CheckOpen();
-            GenericTemporaryQueueImpl queue = new GenericTemporaryQueueImpl(NextID("tq-" + Guid.NewGuid().ToString("N") + "-"), this);
-            string receiptID = ExpectReceipt();
-            _listener.DestinationCreated(new GenericCreation(queue), receiptID);
-            AwaitReceipt(receiptID);
-            _temporaryDestinations.Add(queue);
-            return queue;
+            return (ITemporaryQueue)Create(new GenericTemporaryQueueImpl(NextID("tq-" + Guid.NewGuid().ToString("N") + "-"), this));
         }
 
         public ITemporaryTopic CreateTemporaryTopic()
         {
             CheckOpen();
-            GenericTemporaryTopicImpl topic = new GenericTemporaryTopicImpl(NextID("tt-" + Guid.NewGuid().ToString("N") + "-"), this);
+            return (ITemporaryTopic)Create(new GenericTemporaryTopicImpl(NextID("tt-" + Guid.NewGuid().ToString("N") + "-"), this));
+        }
+
+        /// <summary>
+        /// Sends CREATE and returns once the gateway confirms it.
+        /// </summary>
+        private IGenericTemporaryDestination Create(IGenericTemporaryDestination destination)
+        {
             string receiptID = ExpectReceipt();
-            _listener.DestinationCreated(new GenericCreation(topic), receiptID);
+            _listener.DestinationCreated(new GenericCreation(destination), receiptID);
             AwaitReceipt(receiptID);
-            _temporaryDestinations.Add(topic);
-            return topic;
+            _temporaryDestinations.Add(destination);
+            return destination;
         }
 
         public void TemporaryQueueCreated(IGenericTemporaryQueue temporaryQueue)
