@@ -16,7 +16,6 @@ namespace Norvalin.AMQP
             Add(10, 10, "startConnection", true, false, "versionMajor:Octet versionMinor:Octet serverProperties:Table mechanisms:Longstr locales:Longstr");
             Add(10, 11, "startOkConnection", false, false, "clientProperties:Table mechanism:Shortstr response:Longstr locale:Shortstr");
             Add(10, 20, "secureConnection", true, false, "challenge:Longstr");
-            Add(10, 21, "secureOkConnection", false, false, "response:Longstr");
             Add(10, 30, "tuneConnection", true, false, "channelMax:Short frameMax:Long heartbeat:Short");
             Add(10, 31, "tuneOkConnection", false, false, "channelMax:Short frameMax:Long heartbeat:Short");
             Add(10, 40, "openConnection", true, false, "virtualHost:Shortstr reserved1:Shortstr reserved2:Bit");
@@ -57,7 +56,6 @@ namespace Norvalin.AMQP
             Add(60, 72, "getEmptyBasic", false, false, "reserved1:Shortstr");
             Add(60, 80, "ackBasic", false, false, "deliveryTag:Longlong multiple:Bit");
             Add(60, 90, "rejectBasic", false, false, "deliveryTag:Longlong requeue:Bit");
-            Add(60, 100, "recoverAsyncBasic", false, false, "requeue:Bit");
             Add(60, 110, "recoverBasic", true, false, "requeue:Bit");
             Add(60, 111, "recoverOkBasic", false, false, "");
             Add(90, 10, "selectTx", true, false, "");

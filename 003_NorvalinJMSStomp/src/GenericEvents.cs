@@ -1,18 +1,10 @@
-using Norvalin.Chai;
-
 namespace Norvalin.JMS.Stomp
 {
     /// <summary>
-    /// The gateway's CONNECTED, with the extensions it enabled.
+    /// The gateway's CONNECTED.
     /// </summary>
     internal class GenericConnected
     {
-        internal IKZSet<StompExtension> _extensions;
-
-        internal GenericConnected(IKZSet<StompExtension> extensions)
-        {
-            _extensions = extensions;
-        }
     }
 
     /// <summary>
@@ -20,12 +12,6 @@ namespace Norvalin.JMS.Stomp
     /// </summary>
     internal class GenericDisconnected
     {
-        internal bool _keepAlive;
-
-        internal GenericDisconnected(bool keepAlive)
-        {
-            _keepAlive = keepAlive;
-        }
     }
 
     /// <summary>

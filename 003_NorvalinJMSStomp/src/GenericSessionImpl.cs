@@ -739,11 +739,6 @@ namespace Norvalin.JMS.Stomp
             _name = name;
         }
 
-        public override bool IsDurable()
-        {
-            return true;
-        }
-
         public override string DurableSubscriberName
         {
             get { return _name; }

@@ -34,8 +34,7 @@ namespace Norvalin.JMS.Stomp
     }
 
     /// <summary>
-    /// The end of a subscription's chain: hands each message to every consumer of the
-    /// subscription (a copy each when there are several).
+    /// The end of a subscription's chain: hands each message to the consumer of the subscription.
     /// </summary>
     internal class GenericSubscriptionHandler : GenericMessageProcessorAdapter, IGenericAcknowledgementListener
     {
@@ -66,8 +65,7 @@ namespace Norvalin.JMS.Stomp
         {
             for (int i = 0; i < _consumers.Size(); i++)
             {
-                IGenericMessage copy = i == 0 ? message : (IGenericMessage)message.Clone();
-                _consumers.Get(i).MessageProcessor.ProcessMessage(copy);
+                _consumers.Get(i).MessageProcessor.ProcessMessage(message);
             }
         }
 
@@ -91,12 +89,10 @@ namespace Norvalin.JMS.Stomp
     internal class GenericRedeliveryHandler : GenericMessageProcessorAdapter, IGenericAcknowledgementListener
     {
         internal readonly GenericSubscription _subscription;
-        internal readonly int _maxPendingAcks;
 
         public GenericRedeliveryHandler(GenericSubscription subscription, int maxPendingAcks)
         {
             _subscription = subscription;
-            _maxPendingAcks = maxPendingAcks;
         }
 
         public virtual void MessageAcknowledged(IGenericMessage message)

@@ -136,7 +136,6 @@ namespace Norvalin.JMS.Stomp
         bool IsMessageBeingConsumed(IGenericMessage message);
         IGenericDestination Destination { get; }
         bool NoLocal { get; }
-        bool IsDurable();
         string DurableSubscriberName { get; }
         int AcknowledgeMode { get; set; }
         IGenericMessageProcessor MessageProcessor { get; set; }

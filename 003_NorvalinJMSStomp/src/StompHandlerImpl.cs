@@ -18,7 +18,6 @@ namespace Norvalin.JMS.Stomp
         private readonly string _username;
         private readonly string _password;
         private readonly string _clientID;
-        private readonly bool _ensureOrdered;
         private IStompHandlerListener _listener;
         private IGenericMessageProcessor _nextProcessor;
         private IExceptionListener _exceptionListener;
@@ -29,7 +28,6 @@ namespace Norvalin.JMS.Stomp
             _username = username;
             _password = password;
             _clientID = clientID;
-            _ensureOrdered = ensureOrdered;
         }
 
         public string Username
@@ -92,10 +90,10 @@ namespace Norvalin.JMS.Stomp
             switch (frame.Kind)
             {
                 case StompFrame.EKind.CONNECTED:
-                    _nextProcessor.ProcessConnected(new GenericConnected(StompExtension.ParseExtensionsHeader(frame.GetHeader("extensions"))));
+                    _nextProcessor.ProcessConnected(new GenericConnected());
                     break;
                 case StompFrame.EKind.DISCONNECTED:
-                    _nextProcessor.ProcessDisconnected(new GenericDisconnected("true".Equals(frame.GetHeader("keep-alive"))));
+                    _nextProcessor.ProcessDisconnected(new GenericDisconnected());
                     break;
                 case StompFrame.EKind.MESSAGE:
                     Deliver(ToMessage(frame));

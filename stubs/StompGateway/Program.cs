@@ -1,5 +1,6 @@
 // Stand-in for the STOMP gateway (a test server, not product code): a small WebSocket server that
-// speaks the dialect of shared/STOMP-DIALECT.md to part 003, with queues, topics, durable
+// speaks the STOMP dialect of part 003 (the frames that its StompCodecImpl writes and reads and
+// that its StompHandlerImpl sends and answers), with queues, topics, durable
 // subscriptions, transactions, selectors and temporary destinations in memory. Settings:
 // NORVALIN_GATEWAY_PORT (61614), NORVALIN_GATEWAY_LOGIN and NORVALIN_GATEWAY_PASSWORD (guest).
 using System;

@@ -1,5 +1,6 @@
 // Stand-in for the STOMP gateway (a test server, not product code): the frame reader and writer
-// of the dialect in shared/STOMP-DIALECT.md, including the typed properties block.
+// of part 003's STOMP dialect (as its StompCodecImpl writes and reads it), including the typed
+// properties block.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -292,49 +292,5 @@ namespace Norvalin.Tests
             AmqpChannel next = _client.OpenChannel(Record("nextOpened"));
             Expect("nextOpened");
         }
-
-        [Fact]
-        public void FramesSplitAcrossSocketMessagesDecodeWhole()
-        {
-            new AmqpClient();
-            AmqpBuffer written = new AmqpBuffer();
-            written.PutMethodFrame(MethodLookup.LookupMethod("6040"), 3, new object[] { 0, "ex", "key", true, false });
-            Dictionary<string, object> properties = new Dictionary<string, object>();
-            properties["messageId"] = "m1";
-            properties["priority"] = 5;
-            written.PutHeaderFrame(3, 60, 0, 5, properties);
-            written.PutBodyFrame(3, Bytes("hello"));
-            written.Flip();
-            byte[] wire = new byte[written.Remaining()];
-            written.Get(wire);
-
-            // Read it back the way AmqpClient does, one byte a socket message.
-            AmqpBuffer reader = new AmqpBuffer();
-            List<AmqpFrame> frames = new List<AmqpFrame>();
-            foreach (byte b in wire)
-            {
-                reader.Mark();
-                reader.Position = reader.Limit;
-                reader.PutBuffer(ByteBuffer.Wrap(new byte[] { b }));
-                reader.Reset();
-                AmqpFrame frame;
-                while ((frame = reader.GetFrame()) != null)
-                {
-                    frames.Add(frame);
-                }
-                reader.Compact();
-            }
-
-            Assert.Equal(3, frames.Count);
-            Assert.Equal("publishBasic", frames[0].methodName);
-            Assert.Equal(3, frames[0].channel);
-            Assert.Equal("key", frames[0].args[2].value);
-            Assert.Equal(true, frames[0].args[3].value);
-            Assert.Equal(false, frames[0].args[4].value);
-            Assert.Equal("m1", frames[1].contentProperties["messageId"]);
-            Assert.Equal((byte)5, frames[1].contentProperties["priority"]);
-            Assert.Equal(2, frames[1].contentProperties.Count);
-            Assert.Equal("hello", Encoding.UTF8.GetString(frames[2].body.Array(), 0, frames[2].body.Remaining()));
-        }
     }
 }

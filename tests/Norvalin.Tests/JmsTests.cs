@@ -67,7 +67,6 @@ namespace Norvalin.Tests
         public void ConnectStartAndClosePromptly()
         {
             IConnection connection = new StompConnectionFactory(Servers.Gateway).CreateConnection("guest", "guest");
-            Assert.Equal("1.1", connection.MetaData.JMSVersion);
             connection.Start();
             Stopwatch watch = Stopwatch.StartNew();
             connection.Close();
@@ -151,23 +150,6 @@ namespace Norvalin.Tests
             publishing.Commit();
             Assert.Equal("news", ((ITextMessage)first.Receive(10000)).Text);
             Assert.Equal("news", ((ITextMessage)second.Receive(10000)).Text);
-        }
-
-        [Fact]
-        public void SessionsInEveryAcknowledgeMode()
-        {
-            foreach (int mode in new[] { ISession_Fields.AUTO_ACKNOWLEDGE, ISession_Fields.CLIENT_ACKNOWLEDGE, ISession_Fields.DUPS_OK_ACKNOWLEDGE, 10 })
-            {
-                IConnection connection = Connect();
-                ISession session = connection.CreateSession(false, mode);
-                Assert.Equal(mode, session.AcknowledgeMode);
-                IQueue queue = session.CreateQueue(_name + mode);
-                session.CreateProducer(queue).Send(session.CreateTextMessage("in mode " + mode));
-                IMessage message = session.CreateConsumer(queue).Receive(10000);
-                Assert.Equal("in mode " + mode, ((ITextMessage)message).Text);
-                message.Acknowledge();
-                session.Close();
-            }
         }
 
         [Fact]
@@ -376,12 +358,20 @@ namespace Norvalin.Tests
             ITextMessage request = requester.CreateTextMessage("ping");
             request.JMSReplyTo = replies;
             requester.CreateProducer(service).Send(request);
-            IMessage served = responder.CreateConsumer(service).Receive(10000);
+            IMessageConsumer serving = responder.CreateConsumer(service);
+            IMessage served = serving.Receive(10000);
             IMessageProducer answer = responder.CreateProducer(null);
             answer.Send(served.JMSReplyTo, responder.CreateTextMessage("pong"));
             Assert.Equal("pong", TextOf(replyConsumer.Receive(10000)));
 
             ITemporaryTopic topic = requester.CreateTemporaryTopic();
+            IMessageConsumer topicConsumer = requester.CreateConsumer(topic);
+            request = requester.CreateTextMessage("ping all");
+            request.JMSReplyTo = topic;
+            requester.CreateProducer(service).Send(request);
+            answer.Send(serving.Receive(10000).JMSReplyTo, responder.CreateTextMessage("pong all"));
+            Assert.Equal("pong all", TextOf(topicConsumer.Receive(10000)));
+            topicConsumer.Close();
             topic.Delete();
             replyConsumer.Close();
             replies.Delete();

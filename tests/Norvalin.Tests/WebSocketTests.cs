@@ -108,10 +108,29 @@ namespace Norvalin.Tests
         }
 
         [Fact]
-        public void SendBeforeOpenReturnsFalse()
+        public void SendWhileConnectingReturnsFalse()
         {
-            Assert.False(new WebSocket().Send("never"));
-            Assert.False(new ByteSocket().Send(ByteBuffer.Wrap(new byte[] { 1 })));
+            // Accepts the TCP connection but never answers the WebSocket handshake.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                string url = "ws://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/";
+                WebSocket text = new WebSocket();
+                ByteSocket bytes = new ByteSocket();
+                text.Connect(url);
+                bytes.Connect(url);
+                Assert.Equal(WebSocket.CONNECTING, text.ReadyState);
+                Assert.Equal(ByteSocket.CONNECTING, bytes.ReadyState);
+                Assert.False(text.Send("never"));
+                Assert.False(bytes.Send(ByteBuffer.Wrap(new byte[] { 1 })));
+                text.Close();
+                bytes.Close();
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]
