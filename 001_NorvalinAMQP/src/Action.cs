@@ -5,10 +5,7 @@ namespace Norvalin.AMQP
     /// itself.
     /// </summary>
     internal delegate void AsyncAction(object context, object[] args);
-}
 
-namespace Norvalin.AMQP
-{
     /// <summary>
     /// A queued request: its name (fed to the state machine as name + "Action"), the write to run
     /// once the machine accepts it, and the callbacks for its reply.

@@ -211,12 +211,24 @@ namespace Norvalin.AMQP
                     PutFieldValue(entry.Value);
                 }
             }
+            PutSizeAt(sizeAt);
+        }
+
+        /// <summary>
+        /// Writes at sizeAt the count of the bytes written after its four.
+        /// </summary>
+        private void PutSizeAt(int sizeAt)
+        {
             int end = Position;
             Position = sizeAt;
             PutInt(end - sizeAt - 4);
             Position = end;
         }
 
+        /// <summary>
+        /// Each type is written under the tag that ReadFieldValue reads back as that type; any
+        /// other is written as its text.
+        /// </summary>
         private void PutFieldValue(object value)
         {
             if (value == null)
@@ -228,25 +240,45 @@ namespace Norvalin.AMQP
                 Put((byte)'t');
                 Put((byte)((bool)value ? 1 : 0));
             }
-            else if (value is sbyte || value is byte)
+            else if (value is sbyte)
             {
                 Put((byte)'b');
-                Put((byte)Convert.ToInt32(value));
+                Put((byte)(sbyte)value);
+            }
+            else if (value is byte)
+            {
+                Put((byte)'B');
+                Put((byte)value);
             }
             else if (value is short)
             {
                 Put((byte)'s');
                 PutShort((short)value);
             }
+            else if (value is ushort)
+            {
+                Put((byte)'u');
+                PutShort((short)(ushort)value);
+            }
             else if (value is int)
             {
                 Put((byte)'I');
                 PutInt((int)value);
             }
+            else if (value is uint)
+            {
+                Put((byte)'i');
+                PutInt((int)(uint)value);
+            }
             else if (value is long)
             {
                 Put((byte)'l');
                 PutLong((long)value);
+            }
+            else if (value is ulong)
+            {
+                Put((byte)'L');
+                PutLong((long)(ulong)value);
             }
             else if (value is float)
             {
@@ -257,6 +289,13 @@ namespace Norvalin.AMQP
             {
                 Put((byte)'d');
                 PutLong(BitConverter.DoubleToInt64Bits((double)value));
+            }
+            else if (value is decimal)
+            {
+                decimal number = (decimal)value;
+                Put((byte)'D');
+                Put(number.Scale);
+                PutInt((int)(number * (decimal)Math.Pow(10, number.Scale)));
             }
             else if (value is DateTime)
             {
@@ -273,6 +312,17 @@ namespace Norvalin.AMQP
             {
                 Put((byte)'F');
                 PutTable(value);
+            }
+            else if (value is System.Collections.IList)
+            {
+                Put((byte)'A');
+                int sizeAt = Position;
+                PutInt(0);
+                foreach (object item in (System.Collections.IList)value)
+                {
+                    PutFieldValue(item);
+                }
+                PutSizeAt(sizeAt);
             }
             else
             {

@@ -50,9 +50,10 @@ namespace Norvalin.AMQP
         private AmqpEventHandler RejectBasicHandler;
 
         /// <summary>
-        /// A channel close sent by the broker is handled here and never reaches the state machine.
-        /// Error fires first, then Close, and false is returned. Every other frame goes to the
-        /// state machine, and its result is returned unchanged.
+        /// A channel close sent by the broker fires Error, then Close, answers close-ok and moves
+        /// the state machine to closed; false is returned. Every other frame goes to the state
+        /// machine. A delivery, a returned message or their content that the current state does
+        /// not take is read without leaving that state, and true is returned.
         /// </summary>
         internal bool FeedInput(string input, object frame)
         {
@@ -74,13 +75,13 @@ namespace Norvalin.AMQP
                 return false;
             }
             bool fed = _asyncClient._stateMachine.FeedInput(input, frame);
-            if (fed || (input != "deliverBasicFrame" && input != "headerFrame" && input != "bodyFrame"))
+            if (fed || (input != "deliverBasicFrame" && input != "returnBasicFrame" && input != "headerFrame" && input != "bodyFrame"))
             {
                 return fed;
             }
             // A delivery that comes while the channel waits for a reply is read without leaving
             // that state.
-            if (input == "deliverBasicFrame")
+            if (input == "deliverBasicFrame" || input == "returnBasicFrame")
                 DeliveryHandler(this, input, frame, null);
             else if (input == "headerFrame")
                 ContentHeaderHandler(this, input, frame, null);
@@ -2133,6 +2134,11 @@ namespace Norvalin.AMQP
 
         private void MessageBodyHandler(object context, string input, object frame, string stateName)
         {
+            // A returned message has no event of its own: its content is read and dropped.
+            if (_headerFrame.methodName == "returnBasic")
+            {
+                return;
+            }
             AmqpFrame bodyFrame = (AmqpFrame)frame;
             // The body frame takes over the args and method name of the deliver or getOk frame
             // stored by DeliveryHandler. This lets one event hand subscribers the delivery fields,

@@ -181,6 +181,7 @@ namespace Norvalin.AMQP
                                 "qosOkBasicFrame",
                                 "rejectOkBasicFrame",
                                 "deliverBasicFrame",
+                                "returnBasicFrame",
                                 "bodyFrame",
                                 "headerFrame"
                             };
@@ -366,9 +367,9 @@ namespace Norvalin.AMQP
         }
 
         /// <summary>
-        /// When OPEN, this sends connection close with reply code 0. When CONNECTING, it drops the
-        /// socket and raises CloseEvent with null args, so handlers must accept null. When CLOSED,
-        /// it does nothing.
+        /// When OPEN, this sends connection close with reply code REPLY_SUCCESS (200). When
+        /// CONNECTING, it closes the socket and raises CloseEvent once, with null args, so handlers
+        /// must accept null. When CLOSED, it does nothing.
         /// </summary>
         public void Disconnect()
         {
@@ -378,7 +379,10 @@ namespace Norvalin.AMQP
             }
             else if (_readyState == CONNECTING)
             { 
-                _socket = null;
+                // The socket's own close is not reported as well.
+                _socket.CloseEvent -= SocketClosedHandler;
+                _socket.Close();
+                _readyState = CLOSED;
                 if (this.CloseEvent != null)
                 {
                     this.CloseEvent(this, null);

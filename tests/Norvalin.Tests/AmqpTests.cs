@@ -173,6 +173,11 @@ namespace Norvalin.Tests
             Dictionary<string, object> headers = new Dictionary<string, object>();
             headers["count"] = 7;
             headers["name"] = "seven";
+            headers["ub"] = (byte)200;
+            headers["us"] = (ushort)65000;
+            headers["ui"] = 4000000000u;
+            headers["dec"] = 12.34m;
+            headers["arr"] = new List<object> { 1, "two", true };
             properties.Properties["headers"] = headers;
             channel.PublishBasic(Bytes("hello"), properties, "", _queue, false, false);
 
@@ -189,6 +194,11 @@ namespace Norvalin.Tests
             Dictionary<string, object> received = (Dictionary<string, object>)message.Properties["headers"];
             Assert.Equal(7, received["count"]);
             Assert.Equal("seven", received["name"]);
+            Assert.Equal((byte)200, received["ub"]);
+            Assert.Equal((ushort)65000, received["us"]);
+            Assert.Equal(4000000000u, received["ui"]);
+            Assert.Equal(12.34m, received["dec"]);
+            Assert.Equal(new List<object> { 1, "two", true }, received["arr"]);
 
             channel.AckBasic((long)(ulong)message.Arguments["deliveryTag"], false);
             channel.CancelEvent += Record("cancelled");
@@ -197,6 +207,50 @@ namespace Norvalin.Tests
             // Acknowledged, so nothing is left to get once the consumer is gone.
             channel.GetBasic(_queue, true, Record("empty"));
             Assert.Equal("getEmptyBasic", Expect("empty").Type);
+        }
+
+        [Fact]
+        public void ReturnedMessageRaisesNoMessageEvent()
+        {
+            AmqpChannel channel = Open();
+            channel.DeclareQueue(_queue, false, false, false, true, false, null, Record("declared"));
+            Expect("declared");
+            channel.ConsumeBasic(_queue, "", false, true, false, false, null, Record("consuming"));
+            Expect("consuming");
+            channel.PublishBasic(Bytes("first"), NoProperties, "", _queue, false, false);
+            Assert.Equal("first", Text(Expect("message")));
+            channel.PublishBasic(Bytes("returned"), NoProperties, "amq.direct", "nobody-" + _queue, true, false);
+            channel.PublishBasic(Bytes("after"), NoProperties, "", _queue, false, false);
+            Assert.Equal("after", Text(Expect("message")));
+        }
+
+        [Fact]
+        public void DisconnectWhileConnectingClosesTheSocketOnce()
+        {
+            // Accepts the TCP connection but never answers the WebSocket handshake.
+            System.Net.Sockets.TcpListener silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                _client.CloseEvent += Record("close");
+                _client.Connect("ws://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port, "/", "guest", "guest");
+                System.Net.Sockets.NetworkStream accepted = silent.AcceptTcpClient().GetStream();
+                accepted.ReadTimeout = (int)Servers.Wait.TotalMilliseconds;
+                byte[] sink = new byte[4096];
+                accepted.Read(sink, 0, sink.Length);
+                _client.Disconnect();
+                Expect("close");
+                // The socket is closed: the read ends instead of timing out.
+                while (accepted.Read(sink, 0, sink.Length) > 0)
+                {
+                }
+                Tuple<string, AmqpEventArgs> again;
+                Assert.False(_events.TryTake(out again, 500));
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]
