@@ -110,7 +110,7 @@ namespace Norvalin.JMS.Stomp
 		
 		public int ReadBytes(byte[] b)
 		{
-			return ReadBytes(b, -1);
+			return ReadBytes(b, b.Length);
 		}
 		
 		public int ReadBytes(byte[] b, int size)

@@ -64,6 +64,9 @@ namespace Norvalin.JMS.Stomp
 
     internal class GenericReceiptImpl : GenericBaseMessageImpl, IGenericReceipt, IGenericBaseMessage
     {
+        // The ERROR's message when the gateway refused the request instead of confirming it.
+        internal String _errorMessage;
+
         internal GenericReceiptImpl()
         {
         }

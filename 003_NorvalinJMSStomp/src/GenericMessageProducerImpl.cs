@@ -139,8 +139,8 @@ namespace Norvalin.JMS.Stomp {
 			// The future is created before MessageSent so that a completion reported during that
 			// call finds it.
 			_sendFuture = new GenericVoidFuture();
-			_listener.MessageSent(this, (IGenericMessage) message);
 			try {
+				_listener.MessageSent(this, (IGenericMessage) message);
 				_sendFuture.Await();
 			} finally {
 				// Cleared even when Await throws, so a failed send does not block later sends.

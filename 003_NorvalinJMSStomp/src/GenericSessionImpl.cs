@@ -31,6 +31,8 @@ namespace Norvalin.JMS.Stomp
         private readonly List<IGenericMessage> _unacknowledged = new List<IGenericMessage>();
         private string _transactionID;
         private bool _closed;
+        // Set when the socket dropped: the gateway then forgets the subscriptions.
+        private volatile bool _dropped;
 
         private class GenericSessionFactory_1 : IGenericSessionFactory
         {
@@ -288,7 +290,12 @@ namespace Norvalin.JMS.Stomp
             {
                 _receipts.TryGetValue(receipt.ReceiptID, out future);
             }
-            if (future != null)
+            string error = ((GenericReceiptImpl)receipt)._errorMessage;
+            if (future != null && error != null)
+            {
+                future.ThrowException(new JMSException(error));
+            }
+            else if (future != null)
             {
                 future.Fulfill();
             }
@@ -392,8 +399,20 @@ namespace Norvalin.JMS.Stomp
             {
                 _subscriptions[subscription.SubscriptionID] = subscription;
             }
-            _listener.Subscribed(subscription);
-            AwaitReceipt(subscription._receiptID);
+            try
+            {
+                _listener.Subscribed(subscription);
+                AwaitReceipt(subscription._receiptID);
+            }
+            catch (JMSException)
+            {
+                // A refused subscription is not made again after a reconnect.
+                lock (_subscriptions)
+                {
+                    _subscriptions.Remove(subscription.SubscriptionID);
+                }
+                throw;
+            }
         }
 
         public void ConsumerUnsubscribed(IGenericMessageConsumer consumer)
@@ -415,8 +434,15 @@ namespace Norvalin.JMS.Stomp
                 _subscriptions.Remove(subscription.SubscriptionID);
             }
             string receiptID = ExpectReceipt();
-            _listener.Unsubscribed(subscription, receiptID, false);
-            AwaitReceipt(receiptID);
+            try
+            {
+                _listener.Unsubscribed(subscription, receiptID, false);
+                AwaitReceipt(receiptID);
+            }
+            catch (NotConnectedException)
+            {
+                // Not connected, the gateway holds none of the connection's subscriptions.
+            }
         }
 
         /// <summary>
@@ -653,8 +679,19 @@ namespace Norvalin.JMS.Stomp
         {
         }
 
+        /// <summary>
+        /// After a reconnect the subscriptions that the drop left are made again.
+        /// </summary>
         public override void ProcessConnected(GenericConnected connected)
         {
+            if (_dropped)
+            {
+                _dropped = false;
+                foreach (GenericSubscription subscription in Subscriptions())
+                {
+                    _listener.Subscribed(subscription);
+                }
+            }
         }
 
         public override void ProcessDisconnected(GenericDisconnected disconnected)
@@ -684,6 +721,7 @@ namespace Norvalin.JMS.Stomp
 
         public void ConnectionDropped()
         {
+            _dropped = true;
             InvalidateTemporaryDestinations();
             FailPendingReceipts("Connection dropped");
         }

@@ -44,6 +44,10 @@ namespace Norvalin.JMS.Stomp
                         Tracer.Trace("Adding pending frame");
                     _pendingFrames.Add(frame);
                 }
+                else if (frame.Kind != StompFrame.EKind.ACK)
+                {
+                    throw new NotConnectedException("Not connected: " + frame.Kind + " not sent");
+                }
             }
             else
             {
@@ -127,6 +131,8 @@ namespace Norvalin.JMS.Stomp
 
         public void OnReconnectFailed()
         {
+            // Nothing is held for a reconnect any more: frames go on to the closed channel.
+            _channelFilterState.TransitionTo(StompChannelFilterState.UNINITIALIZED);
             _nextChannelListener.OnReconnectFailed();
         }
 

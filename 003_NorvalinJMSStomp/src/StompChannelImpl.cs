@@ -179,6 +179,10 @@ namespace Norvalin.JMS.Stomp
                 {
                     _listener.OnGatewayDisconnected();
                 }
+                else if (oldState == ChannelState.CONNECTED && _connectedFrameReceived)
+                {
+                    HandleException(new ConnectionDroppedException("WebSocket connection dropped"));
+                }
                 HandleClose();
             }
         }
@@ -309,6 +313,8 @@ namespace Norvalin.JMS.Stomp
                 oldState == ChannelState.CLOSED))
             {
                 _channelState.TransitionTo(ChannelState.CLOSING);
+                // An attempt under way ends here and no further one is made.
+                _reconnecting = false;
 
                 // send the DISCONNECT frame only if we are connected and the
                 // server has not already initiated the disconnect
@@ -403,6 +409,12 @@ namespace Norvalin.JMS.Stomp
                 {
                     HandleException(e);
                 }
+            }
+            else if (frame.Kind != StompFrame.EKind.ACK)
+            {
+                // No receipt can come for it, so its caller fails now. A lost ACK is reported by
+                // the redelivery handler.
+                throw new NotConnectedException("Not connected: " + frame.Kind + " not sent");
             }
         }
 

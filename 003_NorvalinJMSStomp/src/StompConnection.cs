@@ -395,6 +395,11 @@ namespace Norvalin.JMS.Stomp
 			if (_channel != null)
 			{
 				_channel.Close();
+				// A channel that was already closed reports no close.
+				if (!_channel.IsConnected())
+				{
+					_closeFuture.Fulfill();
+				}
 			}
 		}
 		

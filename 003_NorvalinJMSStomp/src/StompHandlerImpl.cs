@@ -102,7 +102,19 @@ namespace Norvalin.JMS.Stomp
                     _nextProcessor.ProcessReceipt(ToReceipt(frame.GetHeader("receipt-id")));
                     break;
                 case StompFrame.EKind.ERROR:
-                    _exceptionListener.OnException(new JMSException(frame.GetHeader("message")));
+                    // An ERROR that answers a request fails that request; any other goes to the
+                    // exception listener.
+                    string receiptID = frame.GetHeader("receipt-id");
+                    if (receiptID != null && !receiptID.StartsWith("ACK:"))
+                    {
+                        GenericReceiptImpl refused = (GenericReceiptImpl)ToReceipt(receiptID);
+                        refused._errorMessage = frame.GetHeader("message");
+                        _nextProcessor.ProcessReceipt(refused);
+                    }
+                    else
+                    {
+                        _exceptionListener.OnException(new JMSException(frame.GetHeader("message")));
+                    }
                     break;
             }
         }

@@ -55,11 +55,53 @@ namespace Norvalin.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the call on a thread of its own and fails when it has not ended within the time
+        /// or has thrown.
+        /// </summary>
+        static void Within(int milliseconds, ThreadStart call)
+        {
+            Exception failure = null;
+            Thread thread = new Thread(() => { try { call(); } catch (Exception e) { failure = e; } });
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(thread.Join(milliseconds), "did not end within " + milliseconds + " ms");
+            Assert.Null(failure);
+        }
+
+        /// <summary>
+        /// A loopback address where nothing listens.
+        /// </summary>
+        static Uri NoServer()
+        {
+            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int port = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            return new Uri("ws://127.0.0.1:" + port + "/");
+        }
+
+        /// <summary>
+        /// A started connection through channels that the test can drop, telling exceptions.
+        /// </summary>
+        IConnection ConnectDroppable(StompConnectionProperties properties, DroppableChannels channels, Exceptions exceptions)
+        {
+            StompConnectionFactory factory = new StompConnectionFactory(Servers.Gateway, properties);
+            factory.ChannelFactory = channels;
+            IConnection connection = Connect(null, factory);
+            connection.ExceptionListener = exceptions;
+            return connection;
+        }
+
         public void Dispose()
         {
             foreach (IConnection connection in _connections)
             {
-                try { connection.Close(); } catch (Exception) { }
+                // On a thread of its own, so a Close that hangs fails its test, not the run.
+                Thread closing = new Thread(() => { try { connection.Close(); } catch (Exception) { } });
+                closing.IsBackground = true;
+                closing.Start();
+                closing.Join(Servers.Wait);
             }
         }
 
@@ -82,11 +124,7 @@ namespace Norvalin.Tests
         [Fact]
         public void NoServerThrowsConnectionFailed()
         {
-            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
-            unused.Start();
-            int port = ((IPEndPoint)unused.LocalEndpoint).Port;
-            unused.Stop();
-            Assert.Throws<ConnectionFailedException>(() => new StompConnectionFactory(new Uri("ws://127.0.0.1:" + port + "/")).CreateConnection("guest", "guest"));
+            Assert.Throws<ConnectionFailedException>(() => new StompConnectionFactory(NoServer()).CreateConnection("guest", "guest"));
         }
 
         [Fact]
@@ -101,7 +139,9 @@ namespace Norvalin.Tests
             Assert.Equal("one", ((ITextMessage)consumer.Receive(10000)).Text);
             Assert.Null(consumer.ReceiveNoWait());
 
-            Timer later = new Timer(_ => producer.Send(session.CreateTextMessage("two")), null, 200, Timeout.Infinite);
+            // A producer of its own: the main thread sends again before this send's receipt comes.
+            IMessageProducer timed = session.CreateProducer(queue);
+            Timer later = new Timer(_ => timed.Send(session.CreateTextMessage("two")), null, 200, Timeout.Infinite);
             Assert.Equal("two", ((ITextMessage)consumer.Receive()).Text);
 
             producer.Send(session.CreateTextMessage("three"));
@@ -200,7 +240,9 @@ namespace Norvalin.Tests
             byte[] two = new byte[2];
             Assert.Equal(2, got.ReadBytes(two, 2));
             Assert.Equal(new byte[] { 8, 7 }, two);
-            Assert.Equal(42, got.ReadInt());
+            Assert.Equal(2, got.ReadBytes(two));
+            Assert.Equal(new byte[] { 0, 0 }, two);
+            Assert.Equal(42, got.ReadShort());
 
             Assert.Equal(bytes.JMSMessageID, got.JMSMessageID);
             Assert.Equal("corr-1", got.JMSCorrelationID);
@@ -249,6 +291,22 @@ namespace Norvalin.Tests
             Assert.Equal(new byte[] { 3, 4 }, gotMap.GetBytes("part"));
             Assert.Equal("object", gotMap.GetObject("o"));
             Assert.True(gotMap.ItemExists("t"));
+        }
+
+        [Fact]
+        public void RefusedRequestsThrowAndTheSessionGoesOn()
+        {
+            ISession session = Connect().CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IQueue queue = session.CreateQueue(_name);
+            Within(1000, () => Assert.Throws<JMSException>(() => session.Unsubscribe("no-such-name")));
+            Within(1000, () => Assert.Throws<JMSException>(() => session.CreateConsumer(queue, "color = 'red")));
+
+            IMessageProducer producer = session.CreateProducer(queue);
+            ITextMessage refused = session.CreateTextMessage("refused");
+            refused.JMSCorrelationID = "two\nlines";
+            Assert.Throws<ArgumentException>(() => producer.Send(refused));
+            producer.Send(session.CreateTextMessage("sent"));
+            Assert.Equal("sent", TextOf(session.CreateConsumer(queue).Receive(10000)));
         }
 
         [Fact]
@@ -457,23 +515,65 @@ namespace Norvalin.Tests
             properties._reconnectDelay = 100;
             properties._reconnectAttemptsMax = 2;
             DroppableChannels channels = new DroppableChannels();
-            StompConnectionFactory factory = new StompConnectionFactory(Servers.Gateway, properties);
-            factory.ChannelFactory = channels;
-            IConnection connection = Connect(null, factory);
             Exceptions exceptions = new Exceptions();
-            connection.ExceptionListener = exceptions;
+            IConnection connection = ConnectDroppable(properties, channels, exceptions);
+            ISession session = connection.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IQueue queue = session.CreateQueue(_name);
+            IMessageConsumer consumer = session.CreateConsumer(queue);
 
             channels.Last.Close();
             Assert.IsType<ConnectionDroppedException>(Next(exceptions));
             Assert.IsType<ConnectionRestoredException>(Next(exceptions));
+            session.CreateProducer(queue).Send(session.CreateTextMessage("after the reconnect"));
+            Assert.Equal("after the reconnect", TextOf(consumer.Receive(10000)));
 
-            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
-            unused.Start();
-            channels.Target = new Uri("ws://127.0.0.1:" + ((IPEndPoint)unused.LocalEndpoint).Port + "/");
-            unused.Stop();
+            channels.Target = NoServer();
             channels.Last.Close();
             Assert.IsType<ConnectionDroppedException>(Next(exceptions));
             Assert.IsType<ReconnectFailedException>(Next(exceptions));
+            Within(2000, () => Assert.ThrowsAny<JMSException>(() => session.CreateProducer(queue).Send(session.CreateTextMessage("lost"))));
+            Within(2000, connection.Close);
+        }
+
+        [Fact]
+        public void RequestsThatCannotBeSentFailAndCloseReturnsPromptly()
+        {
+            // Reconnect off: the drop is reported, a send fails, Close returns.
+            StompConnectionProperties properties = new StompConnectionProperties();
+            properties._reconnectDelay = 0;
+            DroppableChannels channels = new DroppableChannels();
+            Exceptions exceptions = new Exceptions();
+            IConnection connection = ConnectDroppable(properties, channels, exceptions);
+            ISession session = connection.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            IQueue queue = session.CreateQueue(_name);
+            session.CreateConsumer(queue);
+            IMessageProducer producer = session.CreateProducer(queue);
+            channels.Last.Close();
+            Assert.IsType<ConnectionDroppedException>(Next(exceptions));
+            Within(2000, () => Assert.ThrowsAny<JMSException>(() => producer.Send(session.CreateTextMessage("lost"))));
+            Within(2000, connection.Close);
+
+            // Close while reconnecting to a gateway that is not there.
+            properties = new StompConnectionProperties();
+            properties._reconnectDelay = 100;
+            connection = ConnectDroppable(properties, channels = new DroppableChannels(), exceptions = new Exceptions());
+            session = connection.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE);
+            session.CreateConsumer(queue);
+            channels.Target = NoServer();
+            channels.Last.Close();
+            Assert.IsType<ConnectionDroppedException>(Next(exceptions));
+            Within(2000, connection.Close);
+
+            // The gateway's DISCONNECTED, then its close of the socket, with a consumer open.
+            FedChannel fed = new FedChannel();
+            StompConnectionFactory factory = new StompConnectionFactory(Servers.Gateway);
+            factory.ChannelFactory = fed;
+            connection = factory.CreateConnection("guest", "guest");
+            connection.ExceptionListener = exceptions = new Exceptions();
+            connection.CreateSession(false, ISession_Fields.AUTO_ACKNOWLEDGE).CreateConsumer(queue);
+            fed.Feed("DISCONNECTED\n\n\0");
+            new Thread(fed.Close).Start();
+            Assert.IsType<ConnectionDisconnectedException>(Next(exceptions));
         }
 
         /// <summary>
@@ -501,9 +601,16 @@ namespace Norvalin.Tests
 
             public void Send(Norvalin.HTML5.ByteBuffer buffer)
             {
-                if (Norvalin.JMS.Util.ByteBufferUtils.AsString(buffer).StartsWith("CONNECT\n"))
+                string frame = Norvalin.JMS.Util.ByteBufferUtils.AsString(buffer);
+                if (frame.StartsWith("CONNECT\n"))
                 {
                     Feed("CONNECTED\n\n\0");
+                }
+                int receipt = frame.IndexOf("\nreceipt:");
+                if (receipt >= 0)
+                {
+                    receipt += "\nreceipt:".Length;
+                    Feed("RECEIPT\nreceipt-id:" + frame.Substring(receipt, frame.IndexOf('\n', receipt) - receipt) + "\n\n\0");
                 }
             }
 

@@ -2,43 +2,47 @@ using System.Collections.Generic;
 
 namespace Norvalin.Chai
 {
+    /// <summary>
+    /// A hash set that threads may share: each call holds the set's lock, and enumeration walks a
+    /// copy, so an add or remove on another thread does not break a loop over it.
+    /// </summary>
     public class KZHashSet<T> : IKZSet<T>
     {
         private HashSet<T> wrappedSet = new HashSet<T>();
 
         public bool Add(T element)
         {
-            return wrappedSet.Add(element);
+            lock (wrappedSet) return wrappedSet.Add(element);
         }
 
         public bool Remove(T element)
         {
-            return wrappedSet.Remove(element);
+            lock (wrappedSet) return wrappedSet.Remove(element);
         }
 
         public bool Contains(T element)
         {
-            return wrappedSet.Contains(element);
+            lock (wrappedSet) return wrappedSet.Contains(element);
         }
 
         public void Clear()
         {
-            wrappedSet.Clear();
+            lock (wrappedSet) wrappedSet.Clear();
         }
 
         public int Size()
         {
-            return wrappedSet.Count;
+            lock (wrappedSet) return wrappedSet.Count;
         }
 
         public bool IsEmpty()
         {
-            return wrappedSet.Count == 0;
+            return Size() == 0;
         }
 
         public IEnumerator<T> GetEnumerator()
         {
-            return wrappedSet.GetEnumerator();
+            lock (wrappedSet) return new List<T>(wrappedSet).GetEnumerator();
         }
     }
 }
