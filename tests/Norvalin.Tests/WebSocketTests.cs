@@ -154,5 +154,21 @@ namespace Norvalin.Tests
                 silent.Stop();
             }
         }
+
+        [Fact]
+        public void ConcurrentHashMapValuesMayBeEnumeratedWhileTheMapChanges()
+        {
+            ConcurrentHashMap<string, string> map = new ConcurrentHashMap<string, string>();
+            map.Put("a", "1");
+            map.Put("b", "2");
+            int seen = 0;
+            foreach (string value in map.Values())
+            {
+                map.Put("c" + seen, value);
+                seen++;
+            }
+            Assert.Equal(2, seen);
+            Assert.Equal(4, map.Size());
+        }
     }
 }

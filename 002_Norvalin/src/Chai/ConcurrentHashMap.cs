@@ -99,9 +99,16 @@ namespace Norvalin.Chai
             return result;
         }
 
+        /// <summary>
+        /// Returns a copy taken under this map's lock, so it may be enumerated while others change
+        /// the map.
+        /// </summary>
         public ICollection<V> Values()
         {
-            return internalMap.GetDictionary().Values;
+            lock (this)
+            {
+                return new List<V>(internalMap.Values());
+            }
         }
 
         private KZHashMap<K, V> internalMap = new KZHashMap<K, V>();

@@ -47,12 +47,11 @@ namespace Norvalin.Chai
             return (DateTime.UtcNow.Ticks - T01011970) / TimeSpan.TicksPerMillisecond;
 		}
 		/// <summary>
-		/// Uses GetHashCode, so types that override it give value-based codes, not per-instance
-		/// ones.
+		/// A per-instance code that ignores any GetHashCode override; null gives 0.
 		/// </summary>
 		public static int IdentityHashCode(object o)
 		{
-			return o.GetHashCode();
+			return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
 		}
     }
 }

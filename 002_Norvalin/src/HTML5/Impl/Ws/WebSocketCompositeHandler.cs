@@ -76,7 +76,8 @@ namespace Norvalin.HTML5.Impl.Ws
 			if(strategy.IndexOf(":") >= 0)
 			{
 				// Explicit strategy like "dotnet:wse", use it.
-				WebSocketStrategy connectionStrategy = strategyMap[strategy];
+				WebSocketStrategy connectionStrategy;
+				strategyMap.TryGetValue(strategy, out connectionStrategy);
                 if (connectionStrategy == null)
                 {
                     throw new ArgumentException("Invalid connection scheme: " + strategy);
