@@ -51,6 +51,7 @@ namespace Norvalin.JMS.Stomp
 				if (_writable && !value)
 				{
 					_buffer.Flip();
+					_initialSize = _buffer.Limit;
 				}
 				base.Writable = value;
 			}
@@ -71,8 +72,7 @@ namespace Norvalin.JMS.Stomp
 			get
 			{
 				CheckReadable();
-				// This is the size given at construction; bytes written since then do not change
-				// it.
+				// The size given at construction, or the bytes written once the body was flipped.
 				return _initialSize;
 			}
 		}
@@ -117,7 +117,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			CheckReadable();
 
-			// Throws even though a size of 0 or less means "read what fits".
+			// A size of 0 or less reads what fits; a size larger than the array throws.
 			if (size > b.Length)
 			{
 				throw new IndexOutOfRangeException();
@@ -132,7 +132,7 @@ namespace Norvalin.JMS.Stomp
 
 			if (size <= 0 || remainingBytes < size)
 			{
-				size = remainingBytes;
+				size = Math.Min(remainingBytes, b.Length);
 			}
 
 			_buffer.GetBytes(b, 0, size);
@@ -257,6 +257,7 @@ namespace Norvalin.JMS.Stomp
 			if (_writable)
 			{
 				_buffer.Flip();
+				_initialSize = _buffer.Limit;
 			}
 			_buffer.Position = 0;
 			_writable = false;
@@ -448,9 +449,10 @@ namespace Norvalin.JMS.Stomp
         public override IGenericBaseMessage Clone()
         {
             GenericBytesMessageImpl clone = (GenericBytesMessageImpl)base.Clone();
-            // Duplicate shares the byte content but has its own position and limit, so writes
-            // through either message show in both.
-            clone._buffer = _buffer.Duplicate();
+            // The clone gets its own copy of the bytes, with the same position and limit.
+            clone._buffer = ByteBuffer.Wrap((byte[])_buffer.Array().Clone());
+            clone._buffer.Limit = _buffer.Limit;
+            clone._buffer.Position = _buffer.Position;
             clone._initialSize = _initialSize;
             return clone;
         }

@@ -84,7 +84,6 @@ namespace Norvalin.JMS.Stomp
             // nothing.
             if (_consumerState.TransitionIf(ConsumerState.STARTED, ConsumerState.CLOSING))
             {
-                CheckDestinationValid();
                 // Closing the queues first wakes a Receive that holds the semaphore.
                 _messageQueue.Close();
                 _recoveredMessageQueue.Close();
@@ -92,6 +91,8 @@ namespace Norvalin.JMS.Stomp
                 // Cleanup runs under the message semaphore so it does not overlap delivery or
                 // receive.
                 _messageSemaphore.Synchronize(new CloseListener(this, consumer));
+                // An invalid temporary destination is reported once the cleanup is under way.
+                CheckDestinationValid();
             }
         }
 
@@ -357,11 +358,17 @@ namespace Norvalin.JMS.Stomp
 				// removed since the message was dispatched; if so the message is queued instead.
 				if (_outer._messageListener != null)
 				{
-					// The message is marked as being consumed only for the length of OnMessage; if
-					// OnMessage throws it stays marked.
+					// The message is marked as being consumed only for the length of OnMessage, and
+					// is reported consumed even when OnMessage throws.
 					_outer._messagesbeingConsumed.Add(_message);
-					_outer._messageListener.OnMessage(_message);
-					_outer.ProcessMessageConsumed(_message);
+					try
+					{
+						_outer._messageListener.OnMessage(_message);
+					}
+					finally
+					{
+						_outer.ProcessMessageConsumed(_message);
+					}
 				}
 				else
 				{

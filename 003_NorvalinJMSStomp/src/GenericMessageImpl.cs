@@ -192,19 +192,15 @@ namespace Norvalin.JMS.Stomp
 			}
 		}
 
-		/// <summary>
-		/// Reads and writes _serverIndex, not _clientReadIndex, so this property and ServerIndex
-		/// share one value.
-		/// </summary>
 		public long ClientReadIndex
 		{
 			set
 			{
-				_serverIndex = value;
+				_clientReadIndex = value;
 			}
 			get
 			{
-				return _serverIndex;
+				return _clientReadIndex;
 			}
 		}
 
@@ -772,7 +768,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			// The first character must be a letter, '_' or '$'. Example: "2x" and "or" are
 			// rejected, "_x1" is accepted.
-			return !(name == null || "".Equals(name) || !StringUtil.Matches(name, "^[A-Za-z_$][A-Za-z0-9_$]*") || _invalidIdentifierSet.Contains(name.ToUpper()));
+			return !(name == null || "".Equals(name) || !StringUtil.Matches(name, "^[A-Za-z_$][A-Za-z0-9_$]*") || _invalidIdentifierSet.Contains(name.ToUpperInvariant()));
 		}
 		
 		public IEnumerator<String> PropertyNames
@@ -849,6 +845,7 @@ namespace Norvalin.JMS.Stomp
             clone._writableProperties = _writableProperties;
             clone._acknowledgementListener = _acknowledgementListener;
             clone._correlationID = _correlationID;
+            clone._correlationIDAsBytes = _correlationIDAsBytes;
             clone._deliveryMode = _deliveryMode;
             clone._messageID = _messageID;
             clone._priority = _priority;

@@ -19,12 +19,13 @@ namespace Norvalin.JMS.Stomp {
 
 		#region IGenericAcknowledgementListener Members
 		/// <summary>
-		/// Shifting the cursor down keeps the next pick on the same consumer after the list
-		/// shrinks; the index is read before the base removes the consumer.
+		/// Shifting the cursor down when the removed consumer is at or before it keeps the next
+		/// pick on the consumer that follows the last one served; the index is read before the
+		/// base removes the consumer.
 		/// </summary>
 		public override void ConsumerUnsubscribed(IGenericMessageConsumer consumer) {
 			int consumerIndex = _consumers.IndexOf(consumer);
-			if (consumerIndex < _nextQueueConsumer)
+			if (consumerIndex <= _nextQueueConsumer)
 				_nextQueueConsumer--;
 			base.ConsumerUnsubscribed(consumer);
 		}

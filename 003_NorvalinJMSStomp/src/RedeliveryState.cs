@@ -59,7 +59,7 @@ namespace Norvalin.JMS.Stomp
 
         internal bool FoundAckReceipt(string messageID)
         {
-            return object.ReferenceEquals(_onReceiptOfThisMessageIdChuckRedeliveryMessages, messageID);
+            return _onReceiptOfThisMessageIdChuckRedeliveryMessages == messageID;
         }
 
         internal void ReplayComplete()

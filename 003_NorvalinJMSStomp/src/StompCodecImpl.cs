@@ -76,7 +76,7 @@ namespace Norvalin.JMS.Stomp
 				}
 				
 				// Skip any heartbeat frames, which consist of LF
-				if (_readBuffer.GetAt(_readBuffer.Position) == LINEFEED_BYTE) 
+				while (_readBuffer.HasRemaining() && _readBuffer.GetAt(_readBuffer.Position) == LINEFEED_BYTE) 
 				{
 					_readBuffer.Get();
 				}

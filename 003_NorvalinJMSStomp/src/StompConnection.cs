@@ -434,11 +434,11 @@ namespace Norvalin.JMS.Stomp
 			{
                 if (e.LinkedException == null)
 				{
-                    KZSystem.Out.WriteLine(e.StackTrace);
+                    KZSystem.Out.WriteLine(e);
 				}
                 else
 				{
-                    KZSystem.Out.WriteLine(e.LinkedException.StackTrace);
+                    KZSystem.Out.WriteLine(e.LinkedException);
 				}
 			}
 		}

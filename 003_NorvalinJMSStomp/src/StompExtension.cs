@@ -49,7 +49,7 @@ namespace Norvalin.JMS.Stomp
         {
             _kind = kind;
             // Lower-casing plus '_' to '-' must stay the inverse of the mapping in ParseExtension.
-            _value = NORVALIN_EXTENSION_PREFIX + kind.ToString().ToLower().Replace("_", "-");
+            _value = NORVALIN_EXTENSION_PREFIX + kind.ToString().ToLowerInvariant().Replace("_", "-");
         }
 
         private StompExtension(EKind kind, IKZMap<string, string> parameters)
@@ -146,13 +146,13 @@ namespace Norvalin.JMS.Stomp
             String name = key.Substring(NORVALIN_EXTENSION_PREFIX.Length).Replace("-", "_");
             // Names must arrive lower case; "x-norvalin-Durable" throws even though Enum.Parse
             // below ignores case.
-            if (!name.ToLower().Equals(name))
+            if (!name.ToLowerInvariant().Equals(name))
             {
                 throw new IllegalStateException(key);
             }
             
             // Throws ArgumentException when the name is not an EKind member.
-            EKind kind = (EKind) Enum.Parse(typeof(EKind), name .ToUpper(), true);
+            EKind kind = (EKind) Enum.Parse(typeof(EKind), name .ToUpperInvariant(), true);
             
             StompExtension result = null;
             // Without parameters the shared constants are returned, so reference checks against
@@ -218,8 +218,8 @@ namespace Norvalin.JMS.Stomp
             if (keyValue.Length > 1)
             {
                 String stompValue = keyValue[1];
-                // An empty value after '=' throws IndexOutOfRangeException here.
-                if (stompValue[0] == QUOTE)
+                // An empty value after '=' gives the empty string.
+                if (stompValue.Length > 0 && stompValue[0] == QUOTE)
                 {
                     idxValueStart = 1;
                     // Quoted values run to the next quote with no escape handling; a missing

@@ -113,6 +113,17 @@ namespace Norvalin.Tests
             Stopwatch watch = Stopwatch.StartNew();
             connection.Close();
             Assert.True(watch.ElapsedMilliseconds < 2000, "Close took " + watch.ElapsedMilliseconds + " ms");
+
+            // A gateway that leaves the socket open after DISCONNECT: it is closed after the
+            // shutdown delay.
+            StompConnectionProperties properties = new StompConnectionProperties();
+            properties._shutdownDelay = 100;
+            FedChannel fed = new FedChannel();
+            StompConnectionFactory factory = new StompConnectionFactory(Servers.Gateway, properties);
+            factory.ChannelFactory = fed;
+            IConnection quiet = factory.CreateConnection("guest", "guest");
+            Within(2000, quiet.Close);
+            Assert.True(fed.Closed);
         }
 
         [Fact]
@@ -242,7 +253,10 @@ namespace Norvalin.Tests
             Assert.Equal(new byte[] { 8, 7 }, two);
             Assert.Equal(2, got.ReadBytes(two));
             Assert.Equal(new byte[] { 0, 0 }, two);
-            Assert.Equal(42, got.ReadShort());
+            // A size of 0 reads what fits.
+            byte[] one = new byte[1];
+            Assert.Equal(1, got.ReadBytes(one, 0));
+            Assert.Equal(42, got.ReadByte());
 
             Assert.Equal(bytes.JMSMessageID, got.JMSMessageID);
             Assert.Equal("corr-1", got.JMSCorrelationID);
@@ -262,6 +276,14 @@ namespace Norvalin.Tests
             Assert.Equal(0.5f, got.GetFloatProperty("ratio"));
             Assert.Equal(3.14159, got.GetDoubleProperty("pi"));
             Assert.Equal("value", got.GetStringProperty("name"));
+
+            // Reset makes a written body readable up to its end.
+            IBytesMessage written = session.CreateBytesMessage();
+            written.WriteInt(7);
+            written.Reset();
+            Assert.Equal(4, written.BodyLength);
+            Assert.Equal(7, written.ReadInt());
+            Assert.Throws<MessageEOFException>(() => written.ReadByte());
 
             IMapMessage map = session.CreateMapMessage();
             map.SetBoolean("b", true);
@@ -431,8 +453,16 @@ namespace Norvalin.Tests
             Assert.Equal("pong all", TextOf(topicConsumer.Receive(10000)));
             topicConsumer.Close();
             topic.Delete();
-            replyConsumer.Close();
+
+            // A consumer whose temporary queue was deleted still closes: its Receive ends.
+            IMessage pending = requester.CreateTextMessage("not yet");
+            Thread receiver = new Thread(() => pending = replyConsumer.Receive());
+            receiver.Start();
+            Thread.Sleep(300);
             replies.Delete();
+            Assert.Throws<JMSException>(() => replyConsumer.Close());
+            Assert.True(receiver.Join(Servers.Wait));
+            Assert.Null(pending);
             Assert.Throws<InvalidDestinationException>(() => requester.CreateProducer(replies).Send(requester.CreateTextMessage("late")));
         }
 
@@ -582,6 +612,7 @@ namespace Norvalin.Tests
         class FedChannel : IGenericChannel, IGenericChannelFactory
         {
             IGenericChannelListener _listener;
+            public bool Closed;
 
             public IGenericChannel CreateChannel(IGenericChannelListener listener)
             {
@@ -596,6 +627,7 @@ namespace Norvalin.Tests
 
             public void Close()
             {
+                Closed = true;
                 _listener.OnClose();
             }
 

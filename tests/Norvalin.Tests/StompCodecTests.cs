@@ -27,7 +27,7 @@ namespace Norvalin.Tests
         }
 
         [Fact]
-        public void FramesSplitAcrossSocketMessagesDecodeWholeWithTheirProperties()
+        public void FramesAfterHeartbeatsAndSplitAcrossSocketMessagesDecodeWholeWithTheirProperties()
         {
             StompFrame text = new StompFrame(StompFrame.EKind.MESSAGE);
             text.SetHeader("destination", "/queue/q");
@@ -41,7 +41,9 @@ namespace Norvalin.Tests
             StompFrame binary = new StompFrame(StompFrame.EKind.MESSAGE);
             binary.Body = ByteBuffer.Wrap(new byte[] { 0, 1, 0, 2 });
 
-            List<byte> wire = new List<byte>(Bytes(new StompCodecImpl().Encode(text)));
+            // Two heartbeats come first.
+            List<byte> wire = new List<byte> { 10, 10 };
+            wire.AddRange(Bytes(new StompCodecImpl().Encode(text)));
             wire.AddRange(Bytes(new StompCodecImpl().Encode(binary)));
 
             StompCodecImpl codec = new StompCodecImpl();
