@@ -1070,7 +1070,7 @@ namespace Norvalin.AMQP
         /// Holds the deliver or getOk method frame from its arrival until its body frame has been
         /// read. The header's content properties are merged into it in between.
         /// </summary>
-        private AmqpFrame _headerFrame = new AmqpFrame();
+        private AmqpFrame _deliveryFrame = new AmqpFrame();
         /// <summary>
         /// Set when a flow request is queued, not when the broker confirms it.
         /// </summary>
@@ -1108,7 +1108,7 @@ namespace Norvalin.AMQP
             // Requests that expect a broker reply move the machine to waiting. While it is there,
             // only a matching reply or nowaitAction is accepted, so requests are sent one at a
             // time.
-            string[] InputsList1 = new string[] { 
+            newConstraint.inputs = new string[] { 
                 "openChannelAction", 
                 "closeChannelAction",  
                 "consumeBasicAction",
@@ -1127,37 +1127,33 @@ namespace Norvalin.AMQP
                 "qosBasicAction",
                 "recoverBasicAction"
             };
-            newConstraint.inputs = InputsList1;
             newConstraint.targetState = "waiting";
             list.Add(newConstraint);
 
             newConstraint = new Rules();
             // Publish and ack get no reply from the broker, so they leave the channel in
             // channelReady and the next queued action can proceed straight away.
-            string[] InputsList2 = new string[] { "publishBasicAction",
+            newConstraint.inputs = new string[] { "publishBasicAction",
                 "ackBasicAction",
                 "rejectBasicAction",
                 "flowOkChannelAction",
                 "closeOkChannelAction",
             };
-            newConstraint.inputs = InputsList2;
             newConstraint.targetState = "channelReady";
             list.Add(newConstraint);
 
             newConstraint = new Rules();
             // A get has its own state because the broker answers it either with getOk followed by
             // content, or with getEmpty and no content.
-            string[] InputsList3 = new string[] { "getBasicAction"  
+            newConstraint.inputs = new string[] { "getBasicAction"  
             };
-            newConstraint.inputs = InputsList3;
             newConstraint.targetState = "getting";
             list.Add(newConstraint);
 
             newConstraint = new Rules();
             // A pushed delivery from a consumer can arrive in channelReady between requests. It
             // starts the header-then-body sequence without touching the waiting action.
-            string[] InputsList4 = new string[] { "deliverBasicFrame" };
-            newConstraint.inputs = InputsList4;
+            newConstraint.inputs = new string[] { "deliverBasicFrame" };
 
             newConstraint.targetState = "readingContentHeader";
             list.Add(newConstraint);
@@ -1169,22 +1165,19 @@ namespace Norvalin.AMQP
             list = new List<Rules>();
 
             newConstraint = new Rules();
-            string[] Input2 = new string[] { "getOkBasicFrame" };
-            newConstraint.inputs = Input2;
+            newConstraint.inputs = new string[] { "getOkBasicFrame" };
             newConstraint.targetState = "readingContentHeader";
             list.Add(newConstraint);
 
             newConstraint = new Rules();
-            string[] Input3 = new string[] { "getEmptyBasicFrame" };
-            newConstraint.inputs = Input3;
+            newConstraint.inputs = new string[] { "getEmptyBasicFrame" };
             newConstraint.targetState = "channelReady";
             list.Add(newConstraint);
 
             // A close from the broker during a get moves the machine to closing. This is the only
             // rule that leads there.
             newConstraint = new Rules();
-            string[] Input4 = new string[] { "closeChannelFrame" };
-            newConstraint.inputs = Input4;
+            newConstraint.inputs = new string[] { "closeChannelFrame" };
             newConstraint.targetState = "closing";
             list.Add(newConstraint);
 
@@ -1193,7 +1186,7 @@ namespace Norvalin.AMQP
             // Waiting state
             newConstraint = new Rules();
             list = new List<Rules>();
-            string[] Input5 = new string[] { "openOkChannelFrame", 
+            newConstraint.inputs = new string[] { "openOkChannelFrame", 
                 "closeOkChannelFrame", 
                 "flowOkChannelFrame", 
                 "declareOkExchangeFrame", 
@@ -1216,7 +1209,6 @@ namespace Norvalin.AMQP
             // The getOk and getEmpty replies are also accepted in waiting, and any listed reply
             // returns the machine to channelReady. The reply is not checked against the request
             // that was sent.
-            newConstraint.inputs = Input5;
             newConstraint.targetState = "channelReady";
             list.Add(newConstraint);
             _asyncClient._stateMachine.AddState("waiting", list, new StateBehavior(this.RegisterSynchronousRequest), new StateBehavior(this.GenericResponseHandler));
@@ -1226,8 +1218,7 @@ namespace Norvalin.AMQP
             list = new List<Rules>();
             // A message is read as exactly one header frame followed by one body frame before the
             // channel returns to channelReady.
-            string[] Input6 = new string[] { "headerFrame" };
-            newConstraint.inputs = Input6;
+            newConstraint.inputs = new string[] { "headerFrame" };
             newConstraint.targetState = "readingContentBody";
             list.Add(newConstraint);
             // The first behavior stores the deliver or getOk frame on entry. The second merges the
@@ -1237,8 +1228,7 @@ namespace Norvalin.AMQP
             // Reading content body state
             newConstraint = new Rules();
             list = new List<Rules>();
-            string[] Input7 = new string[] { "bodyFrame" };
-            newConstraint.inputs = Input7;
+            newConstraint.inputs = new string[] { "bodyFrame" };
             newConstraint.targetState = "channelReady";
             list.Add(newConstraint);
             // MessageBodyHandler turns the stored frame and the body into the message event.
@@ -1247,9 +1237,8 @@ namespace Norvalin.AMQP
             // Closing state
             newConstraint = new Rules();
             list = new List<Rules>();
-            string[] Input8 = new string[] { "closeOkChannelAction" };
+            newConstraint.inputs = new string[] { "closeOkChannelAction" };
             newConstraint.targetState = "closed";
-            newConstraint.inputs = Input8;
             list.Add(newConstraint);
             _asyncClient._stateMachine.AddState("closing", list, new StateBehavior(this.GenericErrorHandler), new StateBehavior(this.DefaultBehaviorHandler));
 
@@ -1257,16 +1246,15 @@ namespace Norvalin.AMQP
             newConstraint = new Rules();
             list = new List<Rules>();
             // The closed state's only rule uses input "na" and an empty target state.
-            string[] Input9 = new string[] { "na" };
+            newConstraint.inputs = new string[] { "na" };
             newConstraint.targetState = "";
-            newConstraint.inputs = Input9;
             list.Add(newConstraint);
             _asyncClient._stateMachine.AddState("closed", list, new StateBehavior(this.DefaultBehaviorHandler), new StateBehavior(this.ChannelClosedHandler));
 
             // If the connection is already open, then we can open our channel now.
-            if (_connection._readyState == 1)
+            if (_connection._readyState == AmqpClient.OPEN)
             {
-                // The open request is queued only when the connection's _readyState is 1.
+                // The open request is queued only when the connection's _readyState is OPEN.
                 // Otherwise the internal OpenChannel() overload opens the channel with no
                 // continuation.
                 OpenChannel(continuation);
@@ -1295,10 +1283,10 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "openChannel";
-            // frameName is the key MethodLookup resolves to the method definition used for
+            // method_id is the key MethodLookup resolves to the method definition used for
             // encoding and for the synchronous flag.
-            string frameName = "2010";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "2010";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             // The state is forced to channelReady before the open request is queued. This lets
@@ -1325,9 +1313,9 @@ namespace Norvalin.AMQP
             object[] parameters = new object[] { active };
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
-            string frameName = "2020";
+            string method_id = "2020";
             string actionName = "flowChannel";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1348,8 +1336,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "flowOkChannel";
-            string frameName = "2021";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "2021";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1364,22 +1352,22 @@ namespace Norvalin.AMQP
         /**
          *  Closes an AMQP channel.  
          **/
-        public AmqpChannel CloseChannel(int replyCode, string replyText, int classId, int methodId1, AmqpEventHandler callback)
+        public AmqpChannel CloseChannel(int replyCode, string replyText, int classId, int methodId, AmqpEventHandler callback)
         {
-            object[] parameters = new object[] { replyCode, replyText, classId, methodId1 };
+            object[] parameters = new object[] { replyCode, replyText, classId, methodId };
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "closeChannel";
-            string frameName = "2040";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "2040";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
         }
 
-        public AmqpChannel CloseChannel(int replyCode, string replyText, int classId, int methodId1)
+        public AmqpChannel CloseChannel(int replyCode, string replyText, int classId, int methodId)
         {
-            CloseChannel(replyCode, replyText, classId, methodId1, null);
+            CloseChannel(replyCode, replyText, classId, methodId, null);
             return this;
         }
 
@@ -1392,8 +1380,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "closeOkChannel";
-            string frameName = "2041";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "2041";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1418,8 +1406,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "declareExchange";
-            string frameName = "4010"; //Amqp4010  //declareExchange
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "4010";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1431,9 +1419,9 @@ namespace Norvalin.AMQP
                     break;
                 }
             }
-            // When the connection's _readyState is not 1, the declare is not queued at all. The
+            // When the connection's _readyState is not OPEN, the declare is not queued at all. The
             // nowait action below is still queued when noWait is set.
-            if (_connection._readyState == 1)
+            if (_connection._readyState == AmqpClient.OPEN)
                 _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             // The noWait flag is honoured only when the looked-up method declares a parameter
             // named noWait. In that case a "nowait" action is queued right behind the request. It
@@ -1460,8 +1448,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "deleteExchange";
-            string frameName = "4020";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "4020";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1495,8 +1483,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "declareQueue";
-            string frameName = "5010";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "5010";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1508,8 +1496,8 @@ namespace Norvalin.AMQP
                     break;
                 }
             }
-            // Queued only while the connection's _readyState is 1, as with DeclareExchange.
-            if (_connection._readyState == 1)
+            // Queued only while the connection's _readyState is OPEN, as with DeclareExchange.
+            if (_connection._readyState == AmqpClient.OPEN)
                 _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             if (hasNoWait) if (noWait) { _asyncClient._EnqueueAction("nowait", null, null, null, null); }
             return this;
@@ -1530,8 +1518,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "bindQueue";
-            string frameName = "5020";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "5020";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1543,8 +1531,8 @@ namespace Norvalin.AMQP
                     break;
                 }
             }
-            // Queued only while the connection's _readyState is 1, as with DeclareExchange.
-            if (_connection._readyState == 1)
+            // Queued only while the connection's _readyState is OPEN, as with DeclareExchange.
+            if (_connection._readyState == AmqpClient.OPEN)
                 _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             if (hasNoWait) if (noWait) { _asyncClient._EnqueueAction("nowait", null, null, null, null); }
             return this;
@@ -1567,8 +1555,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "unbindQueue";
-            string frameName = "5050";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "5050";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1589,8 +1577,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "purgeQueue";
-            string frameName = "5030";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "5030";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1622,8 +1610,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "deleteQueue";
-            string frameName = "5040";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "5040";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1658,8 +1646,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "qosBasic";
-            string frameName = "6010";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6010";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
 
@@ -1681,8 +1669,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "consumeBasic";
-            string frameName = "6020";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6020";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1694,9 +1682,9 @@ namespace Norvalin.AMQP
                     break;
                 }
             }
-            // Queued only while the connection's _readyState is 1. A consumer started this way
+            // Queued only while the connection's _readyState is OPEN. A consumer started this way
             // leads to deliverBasicFrame inputs in channelReady.
-            if (_connection._readyState == 1)
+            if (_connection._readyState == AmqpClient.OPEN)
                 _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             if (hasNoWait) if (noWait) { _asyncClient._EnqueueAction("nowait", null, null, null, null); }
             return this;
@@ -1718,8 +1706,8 @@ namespace Norvalin.AMQP
             // Unlike the other requests, this parameter list has no leading 0 slot.
             object[] parameters = new object[] { consumerTag, noWait };
             string actionName = "cancelBasic";
-            string frameName = "6030";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6030";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             bool hasNoWait = false;
             for (int i = 0; i < method.allParameters.Count; i++)
@@ -1748,16 +1736,12 @@ namespace Norvalin.AMQP
         internal AmqpChannel PublishBasic(ByteBuffer body, Dictionary<string, object> headers, string exchange, string routingKey, bool mandatory, bool immediate, AmqpEventHandler callback)
         {
             object[] parameters = new object[] { 0, exchange, routingKey, mandatory, immediate };
-            ByteBuffer body2 = null;
-            body2 = body;
-            Dictionary<string, object> headers2 = new Dictionary<string, object>();
-            headers2 = headers;
             string actionName = "publishBasic";
-            string frameName = "6040";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6040";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             // Body and headers go into slots 4 and 5, which _ChannelWrite turns into the header
             // and body frames because this method carries content.
-            object[] args = new object[] { this, method, _id, parameters, body2, headers2 };
+            object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
         }
@@ -1790,8 +1774,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "getBasic";
-            string frameName = "6070";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6070";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1812,8 +1796,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "ackBasic";
-            string frameName = "6080";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6080";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             // Sent with no continuation. An ack gets no reply, and the channelReady rules keep the
             // state unchanged for it.
@@ -1830,8 +1814,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "rejectBasic";
-            string frameName = "6090";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "6090";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             // Sent with no continuation and no callback parameter.
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, null, null);
@@ -1847,8 +1831,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "recoverBasic";
-            string frameName = "60110";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "60110";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1871,8 +1855,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "selectTx";
-            string frameName = "9010";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "9010";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1893,8 +1877,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "commitTx";
-            string frameName = "9020";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "9020";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1915,8 +1899,8 @@ namespace Norvalin.AMQP
             ByteBuffer body = null;
             Dictionary<string, object> headers = null;
             string actionName = "rollbackTx";
-            string frameName = "9030";
-            AmqpMethod method = MethodLookup.LookupMethod(frameName);
+            string method_id = "9030";
+            AmqpMethod method = MethodLookup.LookupMethod(method_id);
             object[] args = new object[] { this, method, _id, parameters, body, headers };
             _asyncClient._EnqueueAction(actionName, new AsyncAction(this._ChannelWrite), args, callback, null);
             return this;
@@ -1937,8 +1921,6 @@ namespace Norvalin.AMQP
             // skipped when no synchronous action is waiting, which means actionName is null.
             AmqpFrame frame = (AmqpFrame)fr;
             AmqpEventArgs args = new AmqpEventArgs(frame, null);
-            int channel = frame.channel;
-            object object1 = null;
             // The cast assumes _waitingAction holds an Action. GetEmptyResponseHandler sets it to
             // null, so reaching this point after that handler runs depends on what AsyncClient
             // places there.
@@ -2013,7 +1995,7 @@ namespace Norvalin.AMQP
 
                 // The continuation runs after the event subscribers and receives null as its
                 // sender. Subscribers therefore see the reply before the per-call callback does.
-                waitingAction.continuation(object1, args);
+                waitingAction.continuation(null, args);
             }
         }
 
@@ -2067,16 +2049,12 @@ namespace Norvalin.AMQP
         private void _ChannelWrite(object context, object[] arg)
         {
             AmqpBuffer buffer = new AmqpBuffer();
-            AmqpMethod method = new AmqpMethod();
-            Dictionary<string, object> properties = new Dictionary<string, object>();
-            int channel_id;
-            object[] parameters = new object[0];
-            method = (AmqpMethod)arg[1];
+            AmqpMethod method = (AmqpMethod)arg[1];
             object channel = arg[0];
-            channel_id = (int)arg[2];
-            parameters = (object[])arg[3];
+            int channel_id = (int)arg[2];
+            object[] parameters = (object[])arg[3];
             ByteBuffer body = (ByteBuffer)arg[4];
-            properties = (Dictionary<string, object>)arg[5];//AmqpProperties
+            Dictionary<string, object> properties = (Dictionary<string, object>)arg[5];
 
             short classId = method.classIndex;
 
@@ -2118,24 +2096,24 @@ namespace Norvalin.AMQP
         {
             // Runs on entry to readingContentHeader and keeps the method frame for
             // MessageBodyHandler.
-            _headerFrame = (AmqpFrame)frame;
+            _deliveryFrame = (AmqpFrame)frame;
         }
 
         private void ContentHeaderHandler(object context, string input, object frame, string stateName)
         {
             // Properties are attached only when a method frame has been stored. The field starts
             // as an empty AmqpFrame, never null.
-            if (_headerFrame != null)
+            if (_deliveryFrame != null)
             {
-                AmqpFrame cHFrame = (AmqpFrame)frame;
-                _headerFrame.contentProperties = cHFrame.contentProperties;
+                AmqpFrame contentHeaderFrame = (AmqpFrame)frame;
+                _deliveryFrame.contentProperties = contentHeaderFrame.contentProperties;
             }
         }
 
         private void MessageBodyHandler(object context, string input, object frame, string stateName)
         {
             // A returned message has no event of its own: its content is read and dropped.
-            if (_headerFrame.methodName == "returnBasic")
+            if (_deliveryFrame.methodName == "returnBasic")
             {
                 return;
             }
@@ -2143,10 +2121,10 @@ namespace Norvalin.AMQP
             // The body frame takes over the args and method name of the deliver or getOk frame
             // stored by DeliveryHandler. This lets one event hand subscribers the delivery fields,
             // the content properties and the body together.
-            bodyFrame.args = _headerFrame.args;
-            bodyFrame.methodName = _headerFrame.methodName;
-            bodyFrame.contentProperties = _headerFrame.contentProperties;
-            AmqpEventArgs args = new AmqpEventArgs(bodyFrame, _headerFrame.contentProperties);
+            bodyFrame.args = _deliveryFrame.args;
+            bodyFrame.methodName = _deliveryFrame.methodName;
+            bodyFrame.contentProperties = _deliveryFrame.contentProperties;
+            AmqpEventArgs args = new AmqpEventArgs(bodyFrame, _deliveryFrame.contentProperties);
             Action waitingAction = (Action)_asyncClient._waitingAction;
             // Only a getOkBasic body completes the pending GetBasic call. Pushed deliveries have
             // no waiting action and only raise MessageEvent.
@@ -2188,12 +2166,12 @@ namespace Norvalin.AMQP
                 Action incomingAction = (Action)frame;
                 // args[1] is the AmqpMethod, following the argument layout every request method
                 // builds: channel, method, channel id, parameters, body, headers.
-                AmqpMethod methodR = (AmqpMethod)(incomingAction.args[1]);
+                AmqpMethod method = (AmqpMethod)incomingAction.args[1];
 
                 // Only methods marked synchronous become the waiting action that
                 // GenericResponseHandler and GetEmptyResponseHandler complete. Other methods leave
                 // _waitingAction as it was.
-                if (methodR.synchronous)
+                if (method.synchronous)
                 {
                     _asyncClient._waitingAction = incomingAction;
                 }

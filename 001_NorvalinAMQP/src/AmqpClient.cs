@@ -335,13 +335,13 @@ namespace Norvalin.AMQP
         }
 
         /// <summary>
-        /// Only a socket with ReadyState 1 is rejected, so a call while a socket is still opening
+        /// Only a socket with ReadyState OPEN is rejected, so a call while a socket is still opening
         /// starts a second handshake. The callback is kept and later passed to OpenConnection, and
         /// _hasNegotiated is cleared so the next reply is checked for a protocol header.
         /// </summary>
         public void Connect(string url, string virtualHost, string username, string password, AmqpEventHandler callback)
         {
-            if (_socket != null && _socket.ReadyState == 1)
+            if (_socket != null && _socket.ReadyState == ByteSocket.OPEN)
             { 
                 throw new Exception("AmqpClient already connected");
             }
@@ -363,7 +363,7 @@ namespace Norvalin.AMQP
 
         public void Connect(string url, string virtualHost, string username, string password)
         {
-            Connect(url, virtualHost, username, password, (AmqpEventHandler)null);
+            Connect(url, virtualHost, username, password, null);
         }
 
         /// <summary>
@@ -447,10 +447,7 @@ namespace Norvalin.AMQP
 
             // Use amqplain as auth mechanism
             string mechanism = "AMQPLAIN";
-            string loginValue = _userName;
-            string passwordValue = _password;
-            string virtualHost = _virtualHost;
-            string response = buffer.EncodeAuthAmqPlain(loginValue, passwordValue);
+            string response = buffer.EncodeAuthAmqPlain(_userName, _password);
 
             string locale = "en_US";
 
@@ -466,8 +463,7 @@ namespace Norvalin.AMQP
         /// </summary>
         void TuneConnectionHandler(object context, string input, object args, string stateName)
         {
-            AmqpFrame frame = new AmqpFrame();
-            frame = (AmqpFrame)args;
+            AmqpFrame frame = (AmqpFrame)args;
             // The args hold a boxed ushort and a boxed uint. Unboxing them to any other type
             // throws InvalidCastException.
             ushort channelMax = (ushort)frame.args[0].value;
@@ -535,10 +531,10 @@ namespace Norvalin.AMQP
                         {
                             // A close from the server is reported as an error carrying its reply
                             // args, and then everything is shut down.
-                            AmqpFrame f1 = new AmqpFrame();
-                            f1.methodName = "error";
-                            f1.args = frame.args;
-                            this.OnError(f1);
+                            AmqpFrame errorFrame = new AmqpFrame();
+                            errorFrame.methodName = "error";
+                            errorFrame.args = frame.args;
+                            this.OnError(errorFrame);
 
                             CloseOkConnection(null, null);
                             ClosedHandler(this, "", frame, "");
@@ -712,33 +708,26 @@ namespace Norvalin.AMQP
                 {                    
                     // Server will return with the ProtocolHeader
 
-                    List<Arg> args2 = new List<Arg>();
+                    List<Arg> replyArgs = new List<Arg>();
                     
                     // These are the four bytes that follow the name. Bytes 2 and 3 go into the
                     // reply text as the server's version.
-                    byte b1 = _inBuffer.Get();
-                    byte b2 = _inBuffer.Get();
-                    byte b3 = _inBuffer.Get();
-                    byte b4 = _inBuffer.Get();
+                    byte[] version = new byte[] { _inBuffer.Get(), _inBuffer.Get(), _inBuffer.Get(), _inBuffer.Get() };
 
-                    byte[] methodTuple = new byte[] { b1, b2, b3, b4 };
-
-                    AmqpFrame f1 = new AmqpFrame();
+                    AmqpFrame closeFrame = new AmqpFrame();
 
                     Arg a = new Arg();
                     a.name = "replyText";
-                    a.value = String.Concat("Server supports no version of the AMQP protocol after ", methodTuple[2], "-", methodTuple[3]);
+                    a.value = String.Concat("Server supports no version of the AMQP protocol after ", version[2], "-", version[3]);
 
-                    args2.Add(a);
-                    
-                    Arg[] args1 = args2.ToArray();
+                    replyArgs.Add(a);
 
-                    f1.args = args1;
-                    f1.methodName = "closeOkConnection";
+                    closeFrame.args = replyArgs.ToArray();
+                    closeFrame.methodName = "closeOkConnection";
 
                     this.OnError(new AmqpEventArgs("error", (string)a.value));
 
-                    ClosedHandler(this, "", f1, "");
+                    ClosedHandler(this, "", closeFrame, "");
                     
                     return;
                 }
@@ -787,17 +776,12 @@ namespace Norvalin.AMQP
         /// </summary>
         void _Write(object client, object[] arg)
         {
-            AmqpMethod method = new AmqpMethod();
-            int method_id;
-
-            object[] args = new object[0];
-
-            method = (AmqpMethod)arg[1];
-            method_id = (int)arg[2];
-            args = (object[])arg[3];
+            AmqpMethod method = (AmqpMethod)arg[1];
+            int channel = (int)arg[2];
+            object[] args = (object[])arg[3];
 
             AmqpBuffer srcBuffer = new AmqpBuffer();
-            srcBuffer.PutMethodFrame(method, (short)method_id, args);
+            srcBuffer.PutMethodFrame(method, (short)channel, args);
 
             // Flip limits the send to the bytes just written.
             srcBuffer.Flip();
@@ -814,13 +798,13 @@ namespace Norvalin.AMQP
 
             AmqpBuffer payload = null;
 
-            string frameName = "startOkConnection";
+            string actionName = "startOkConnection";
             string method_id = "1011";
             AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
             // The channel is 0 here, and the other actions use _id, which _Init also sets to 0.
             object[] writeArgs = new object[] {this, method, 0, frameArgs, payload};
-            _asyncClient._EnqueueAction(frameName, new AsyncAction(_Write), writeArgs, callback, error);
+            _asyncClient._EnqueueAction(actionName, new AsyncAction(_Write), writeArgs, callback, error);
 
             return this;
         }
@@ -831,12 +815,12 @@ namespace Norvalin.AMQP
 
             AmqpBuffer payload = null;
 
-            string frameName = "tuneOkConnection";
+            string actionName = "tuneOkConnection";
             string method_id = "1031";
             AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
             object[] writeArgs = new object[] { this, method, _id, frameArgs, payload };
-            _asyncClient._EnqueueAction(frameName, new AsyncAction(_Write), writeArgs, callback, error);
+            _asyncClient._EnqueueAction(actionName, new AsyncAction(_Write), writeArgs, callback, error);
 
             return this;
         }
@@ -848,12 +832,12 @@ namespace Norvalin.AMQP
 
             AmqpBuffer payload = null;
 
-            string frameName = "openConnection";
+            string actionName = "openConnection";
             string method_id = "1040";
             AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
             object[] writeArgs = new object[] {this, method, _id, frameArgs, payload};
-            _asyncClient._EnqueueAction(frameName, new AsyncAction(_Write), writeArgs, callback, error);
+            _asyncClient._EnqueueAction(actionName, new AsyncAction(_Write), writeArgs, callback, error);
 
             return this;
         }
@@ -862,18 +846,18 @@ namespace Norvalin.AMQP
         /// Arguments are the reply code, the reply text, and the class and method ids of the method
         /// that failed. Disconnect passes zeros for the ids.
         /// </summary>
-        AmqpClient CloseConnection(int replyCode, string replyText, int classId, int methodId1, AmqpEventHandler callback, AmqpEventHandler error)
+        AmqpClient CloseConnection(int replyCode, string replyText, int classId, int methodId, AmqpEventHandler callback, AmqpEventHandler error)
         {
-            object[] frameArgs = new object[] { replyCode, replyText, classId, methodId1 };
+            object[] frameArgs = new object[] { replyCode, replyText, classId, methodId };
 
             AmqpBuffer payload = null;
 
-            string frameName = "closeConnection";
+            string actionName = "closeConnection";
             string method_id = "1050";
             AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
             object[] writeArgs = new object[] { this, method, _id, frameArgs, payload };
-            _asyncClient._EnqueueAction(frameName, new AsyncAction(_Write), writeArgs, callback, error);
+            _asyncClient._EnqueueAction(actionName, new AsyncAction(_Write), writeArgs, callback, error);
 
             return this;
         }
@@ -884,7 +868,7 @@ namespace Norvalin.AMQP
 
             AmqpBuffer payload = null;
 
-            string frameName = "closeOkConnection";
+            string actionName = "closeOkConnection";
             string method_id = "1051";
             AmqpMethod method = MethodLookup.LookupMethod(method_id);
 
