@@ -15,18 +15,18 @@ namespace Norvalin.Chai
         /// Adds at the tail while PollFirst takes index 0, giving first-in first-out order. Always
         /// returns true.
         /// </summary>
-        public bool Add(T element) // Add
+        public bool Add(T element)
         {
             wrappedList.Add(element);
             return true;
         }
 
-        public bool Remove(T element) // Remove
+        public bool Remove(T element)
         {
             return wrappedList.Remove(element);
         }
 
-        public int Size() // Size
+        public int Size()
         {
             return wrappedList.Count;
         }
@@ -36,22 +36,22 @@ namespace Norvalin.Chai
             return (Size() == 0);
         }
 
-        public IEnumerator Iterator() // GetEnumerator
+        public IEnumerator Iterator()
         {
-            return (IEnumerator)wrappedList.GetEnumerator();
+            return wrappedList.GetEnumerator();
         }
 
-        public IEnumerator<T> GetEnumerator() // GetEnumerator
+        public IEnumerator<T> GetEnumerator()
         {
-            return (IEnumerator<T>)wrappedList.GetEnumerator();
+            return wrappedList.GetEnumerator();
         }
 
-        public bool Contains(T element) // Contains
+        public bool Contains(T element)
         {
             return wrappedList.Contains(element);
         }
 
-        public void Clear() // Clear
+        public void Clear()
         {
             wrappedList.Clear();
         }
@@ -61,7 +61,7 @@ namespace Norvalin.Chai
             return wrappedList.IndexOf(element);
         }
 
-        public T Get(int index) // Get
+        public T Get(int index)
         {
             return wrappedList[index];
         }
@@ -84,8 +84,7 @@ namespace Norvalin.Chai
 
         public T GetFirst()
         {
-            T value = Get(0);
-            return value;
+            return Get(0);
         }
 
         /**

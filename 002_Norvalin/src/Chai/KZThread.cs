@@ -14,12 +14,12 @@ namespace Norvalin.Chai
 		private Thread _thread;
 		
 		public KZThread()
-			: this((IRunnable)null, DEFAULT_THREAD_NAME)
+			: this(null, DEFAULT_THREAD_NAME)
 		{
 		}
 		
 		public KZThread(String name)
-			: this((IRunnable)null, name)
+			: this(null, name)
 		{
 		}
 		

@@ -56,7 +56,7 @@ namespace Norvalin.Chai
             try {
                 // time is in milliseconds: 10,000 ticks per ms, so 250 gives 2,500,000 ticks.
                 // Timing out also throws.
-                TimeSpan span = new TimeSpan(time * 10000);
+                TimeSpan span = new TimeSpan(time * TimeSpan.TicksPerMillisecond);
                 if (!mre.WaitOne(span)) {
                     throw new Exception("Latch broken for '" + _latchName + "' !!!");
                 }

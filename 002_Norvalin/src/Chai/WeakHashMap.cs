@@ -40,11 +40,11 @@ namespace Norvalin.Chai
             }
             catch (ArgumentException)
             {
-                WeakReference oldSoftRef = dictionary[key];
+                WeakReference oldReference = dictionary[key];
                 dictionary.Remove(key);
                 dictionary.Add(key, new WeakReference(value));
                 // Returns the previous value, or default if it was already collected.
-                return (V) oldSoftRef.Target;
+                return (V) oldReference.Target;
             }
 
             return default(V);
