@@ -26,7 +26,7 @@ namespace Norvalin.HTML5
             if (_handler == null)
             {
                 _handler = new WebSocketCompositeHandler();
-                _handler.Listener = new WebSocketHandlerListener_1();
+                _handler.Listener = new WebSocketListener();
             }
         }
 
@@ -37,7 +37,7 @@ namespace Norvalin.HTML5
                 if (_channel == null)
                 {
                     // Before Connect the state reads as CONNECTING (0).
-                    return 0;
+                    return CONNECTING;
                 }
                 else
                 {
@@ -242,7 +242,7 @@ namespace Norvalin.HTML5
                }
         }
 
-        private class WebSocketHandlerListener_1 : WebSocketHandlerListener
+        private class WebSocketListener : WebSocketHandlerListener
         {
             public void ConnectionOpened(WebSocketChannel channel)
             {

@@ -15,7 +15,7 @@ namespace Norvalin.HTML5.Impl.Ws
         /// Field initializers run before the constructor body, so this factory already exists when
         /// the strategy map is filled.
         /// </summary>
-        private WebSocketSelectedChannelFactory WEBSOCKET_EMULATED_CHANNEL_FACTORY = new WebSocketSelectedChannelFactory_1();
+        private WebSocketSelectedChannelFactory WEBSOCKET_EMULATED_CHANNEL_FACTORY = new WebSocketEmulatedChannelFactory();
 
         private class WebSocketStrategy {
             internal String _nativeEquivalent;
@@ -203,7 +203,7 @@ namespace Norvalin.HTML5.Impl.Ws
 
         private WebSocketHandlerListener CreateListener()
         {
-            return new WebSocketHandlerListener_1(this);
+            return new SelectedChannelListener(this);
         }
 
         public WebSocketHandlerListener Listener
@@ -214,11 +214,11 @@ namespace Norvalin.HTML5.Impl.Ws
             }
         }
 				
-        private class WebSocketHandlerListener_1 : WebSocketHandlerListener {
+        private class SelectedChannelListener : WebSocketHandlerListener {
 			
 			private WebSocketCompositeHandler _parentHandler;
 
-			internal WebSocketHandlerListener_1(WebSocketCompositeHandler parent) {
+			internal SelectedChannelListener(WebSocketCompositeHandler parent) {
 				_parentHandler = parent;
 			}
 
@@ -269,9 +269,9 @@ namespace Norvalin.HTML5.Impl.Ws
 			WebSocketSelectedChannel createChannel(WSURI location, String protocol, bool isBinary);
 		}
 			
-		private class WebSocketSelectedChannelFactory_1 : WebSocketSelectedChannelFactory
+		private class WebSocketEmulatedChannelFactory : WebSocketSelectedChannelFactory
         {
-            internal WebSocketSelectedChannelFactory_1()
+            internal WebSocketEmulatedChannelFactory()
             {}
 
 

@@ -60,15 +60,15 @@ namespace Norvalin.HTML5.Impl.Ws
 		public override WebSocketHandler NextHandler {
             set {
 				base.NextHandler = value;
-                _nextHandler.Listener = new WebSocketHandlerListener_1(this);
+                _nextHandler.Listener = new NextHandlerListener(this);
 			}
 		}
 
-        private class WebSocketHandlerListener_1 : WebSocketHandlerListener
+        private class NextHandlerListener : WebSocketHandlerListener
 		{
             private WebSocketSelectedHandler _parent;
 
-            internal WebSocketHandlerListener_1(WebSocketSelectedHandler parent)
+            internal NextHandlerListener(WebSocketSelectedHandler parent)
 			{
 				_parent = parent;
 			}
