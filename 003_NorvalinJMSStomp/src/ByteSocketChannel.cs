@@ -98,8 +98,7 @@ namespace Norvalin.JMS.Stomp
         {
             set
             {
-                IGenericChannelListener _l = value;
-                this._listener = _l;
+                this._listener = value;
             }
         }
     }

@@ -79,8 +79,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				IGenericMessageProcessorListener listener = value;
-				this._listener = listener;
+				this._listener = value;
 			}
 		}
 	}

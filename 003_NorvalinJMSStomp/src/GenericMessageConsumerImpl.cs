@@ -151,13 +151,12 @@ namespace Norvalin.JMS.Stomp
             }
             set
             {
-                IMessageListener messageListener = value;
-                this._messageListener = messageListener;
+                this._messageListener = value;
                 // messages already queued go to the new listener, recovered ones first
                 IGenericMessage queued;
-                while (messageListener != null && (queued = _recoveredMessageQueue.ReceiveNoWait()) != null)
+                while (value != null && (queued = _recoveredMessageQueue.ReceiveNoWait()) != null)
                     processMessageInternal(queued, true);
-                while (messageListener != null && (queued = _messageQueue.ReceiveNoWait()) != null)
+                while (value != null && (queued = _messageQueue.ReceiveNoWait()) != null)
                     processMessageInternal(queued, false);
             }
         }
@@ -437,8 +436,7 @@ namespace Norvalin.JMS.Stomp
             }
             set
             {
-                int acknowledgeMode = value;
-                _acknowledgementMode = acknowledgeMode;
+                _acknowledgementMode = value;
             }
         }
 
@@ -450,8 +448,7 @@ namespace Norvalin.JMS.Stomp
             }
             set
             {
-                IGenericMessageProcessor messageProcessor = value;
-                _messageProcessor = messageProcessor;
+                _messageProcessor = value;
             }
         }
 
@@ -463,8 +460,7 @@ namespace Norvalin.JMS.Stomp
             }
             set
             {
-                IExceptionListener exceptionListener = value;
-                _exceptionListener = exceptionListener;
+                _exceptionListener = value;
             }
         }
 

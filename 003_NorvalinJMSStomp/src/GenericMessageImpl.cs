@@ -97,8 +97,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				String messageID = value;
-				this._messageID = messageID;
+				this._messageID = value;
 			}
 			get
 			{
@@ -110,8 +109,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				bool disableMessageID = value;
-				this._disableMessageID = disableMessageID;
+				this._disableMessageID = value;
 			}
 			get
 			{
@@ -123,8 +121,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				String correlationID = value;
-				this._correlationID = correlationID;
+				this._correlationID = value;
 				// Only one of the string and byte forms is kept at a time; clearing the byte form
 				// keeps the getters from returning a stale value.
 				this._correlationIDAsBytes = null;
@@ -208,8 +205,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				long timestamp = value;
-				this._timestamp = timestamp;
+				this._timestamp = value;
 			}
 			get
 			{
@@ -221,8 +217,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				bool redelivered = value;
-				this._redelivered = redelivered;
+				this._redelivered = value;
 			}
 			get
 			{
@@ -234,8 +229,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				int deliveryMode = value;
-				this._deliveryMode = deliveryMode;
+				this._deliveryMode = value;
 			}
 			get
 			{
@@ -247,8 +241,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				String type = value;
-				this._type = type;
+				this._type = value;
 			}
 			get
 			{
@@ -260,10 +253,9 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				IDestination destination = value;
 				// The cast throws InvalidCastException for a destination that is not an
 				// IGenericDestination; null passes through.
-				this._destination = (IGenericDestination)destination;
+				this._destination = (IGenericDestination)value;
 			}
 			get
 			{
@@ -275,15 +267,14 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				int priority = value;
 				// Accepted range is 0 to 9 inclusive; the stored value is unchanged when this
 				// throws.
-				if (priority < 0 || priority > 9)
+				if (value < 0 || value > 9)
 				{
-					throw new JMSException("Invalid priority: " + priority);
+					throw new JMSException("Invalid priority: " + value);
 				}
 
-				this._priority = priority;
+				this._priority = value;
 			}
 
 			get
@@ -296,8 +287,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				IDestination replyTo = value;
-				this._replyTo = (IGenericDestination)replyTo;
+				this._replyTo = (IGenericDestination)value;
 			}
 			get
 			{
@@ -309,8 +299,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				long expiration = value;
-				this._expiration = expiration;
+				this._expiration = value;
 			}
 			get
 			{
@@ -322,8 +311,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				String transactionID = value;
-				this._transactionID = transactionID;
+				this._transactionID = value;
 			}
 			get
 			{
@@ -335,8 +323,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				StompPropertiesContent propertiesContent = value;
-				this._propertiesContent = propertiesContent;
+				this._propertiesContent = value;
 			}
 			get
 			{
@@ -348,8 +335,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				IGenericAcknowledgementListener acknowledgementListener = value;
-				this._acknowledgementListener = acknowledgementListener;
+				this._acknowledgementListener = value;
 			}
 		}
 
@@ -390,8 +376,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				bool writable = value;
-				this._writable = writable;
+				this._writable = value;
 			}
 		}
 
@@ -399,8 +384,7 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				bool writableProperties = value;
-				this._writableProperties = writableProperties;
+				this._writableProperties = value;
 			}
 		}
 

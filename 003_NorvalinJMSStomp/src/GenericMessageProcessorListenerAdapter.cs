@@ -17,8 +17,7 @@ namespace Norvalin.JMS.Stomp
         {
             set
             {
-                IGenericMessageProcessorListener listener = value;
-                _nextListener = listener;
+                _nextListener = value;
             }
         }
 

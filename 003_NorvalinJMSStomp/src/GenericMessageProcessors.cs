@@ -190,8 +190,7 @@ namespace Norvalin.JMS.Stomp
         {
             set
             {
-                IExceptionListener _l = value;
-                this._exceptionListener = _l;
+                this._exceptionListener = value;
             }
         }
 
@@ -199,8 +198,7 @@ namespace Norvalin.JMS.Stomp
         {
             set
             {
-                IGenericMessageProcessor _n = value;
-                this._nextProcessor = _n;
+                this._nextProcessor = value;
             }
         }
 
@@ -208,8 +206,7 @@ namespace Norvalin.JMS.Stomp
         {
             set
             {
-                IGenericMessageProcessorListener _n = value;
-                this._listener = _n;
+                this._listener = value;
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 
 
-using Int8Array = System.Byte;
 
 using Norvalin.Chai;
 using Norvalin.JMS.Util;

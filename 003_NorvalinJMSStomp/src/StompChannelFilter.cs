@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 
-using Int8Array = System.Byte;
 using Norvalin.JMS.Util;
 using Norvalin.Chai;
 using Norvalin.HTML5;

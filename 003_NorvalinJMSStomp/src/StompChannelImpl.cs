@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 
 
-using Int8Array = System.Byte;
 using Norvalin.HTML5;
 using System.Threading;
 using Norvalin.Chai;
@@ -51,8 +50,7 @@ namespace Norvalin.JMS.Stomp
         public IStompChannelListener ChannelListener
         {
             set { 
-                IStompChannelListener listener = value;
-                this._listener = listener; }
+                this._listener = value; }
         }
 
         public void Connect()
@@ -382,8 +380,7 @@ namespace Norvalin.JMS.Stomp
         {
             get { return _channelFactory; }
             set { 
-                IGenericChannelFactory channelFactory = value;
-                _channelFactory = channelFactory;
+                _channelFactory = value;
             }
         }
 
@@ -482,8 +479,7 @@ namespace Norvalin.JMS.Stomp
         public IExceptionListener ExceptionListener
         {
             set { 
-                IExceptionListener exceptionListener = value;
-                this._exceptionListener = exceptionListener; }
+                this._exceptionListener = value; }
         }
 
 

@@ -40,8 +40,7 @@ namespace Norvalin.JMS.Stomp
 		}
 		
 		public IStompCodecListener Listener { set {
-            IStompCodecListener listener = value;
-			_listener = listener; } 
+			_listener = value; } 
 		}
 		
 		public static ByteBuffer EncodeFrame(StompFrame frame)

@@ -67,8 +67,7 @@ namespace Norvalin.JMS.Stomp
 			}
 			
 			set {
-			    IStompChannelFactory factory = value;
-				_stompConnectionFactory = factory;
+				_stompConnectionFactory = value;
 			}
 		}
 		
@@ -77,8 +76,7 @@ namespace Norvalin.JMS.Stomp
 		/// </summary>
 		internal IGenericSessionFactory SessionFactory { 
 			set {
-                IGenericSessionFactory factory = value;
-			    _sessionFactory = factory; } 
+			    _sessionFactory = value; } 
 		}
 		
 		internal IGenericStartStopHandler StartStopHandler {
@@ -87,8 +85,7 @@ namespace Norvalin.JMS.Stomp
 				return _startStopHandler;
 			}
 			set {
-                IGenericStartStopHandler h = value;
-			    _startStopHandler = h; } 
+			    _startStopHandler = value; } 
 		}
 		
 		internal IGenericConcentrator Concentrator {
@@ -97,8 +94,7 @@ namespace Norvalin.JMS.Stomp
 				return _concentrator;
 			}
 			set {
-			    IGenericConcentrator c = value;
-				_concentrator = c;
+				_concentrator = value;
 			}
 		}
 		
@@ -107,8 +103,7 @@ namespace Norvalin.JMS.Stomp
 				return _connectionListener;
 			}
 			set {
-			    IStompConnectionListener listener = value;
-				_connectionListener = listener;
+				_connectionListener = value;
 			}
 		}
 		
@@ -123,7 +118,6 @@ namespace Norvalin.JMS.Stomp
 			}
 			
 			set {
-                string s = value;
 				throw new System.NotSupportedException("Setting client ID only supported from StompConnectionFactory.connect");
 			}
 		}
@@ -410,8 +404,7 @@ namespace Norvalin.JMS.Stomp
 			}
 			
 			set {
-                IExceptionListener listener = value;
-				_exceptionListener = listener;
+				_exceptionListener = value;
 			}
 		}
 		

@@ -32,14 +32,12 @@ namespace Norvalin.JMS.Stomp
 				return this._url;
 			}
 			set {
-                Uri url = value;
-			    this._url = url; }
+			    this._url = value; }
 		}
 		
 		public IGenericChannelFactory ChannelFactory { 
 			set {
-                IGenericChannelFactory cf = value;
-			    _channelFactory = cf; }
+			    _channelFactory = value; }
 		}
 
 		public IConnection CreateConnection()

@@ -140,14 +140,13 @@ namespace Norvalin.JMS.Stomp
             get { return _body; }
             set
             {
-                ByteBuffer newBody = value;
                 // Null is rejected so the frame never loses a body once set; it stays null only
                 // until first assignment.
-                if (newBody == null)
+                if (value == null)
                 {
                     throw new NullReferenceException("body");
                 }
-                _body = newBody;
+                _body = value;
             }
         }
 
@@ -185,8 +184,7 @@ namespace Norvalin.JMS.Stomp
             get { return _properties; }
             set
             {
-                var newProperties = value;
-                _properties = newProperties;
+                _properties = value;
             }
         }
 

@@ -47,8 +47,7 @@ namespace Norvalin.JMS
             }
             set
             {
-                Exception _l = value;
-                this._linkedException = _l;
+                this._linkedException = value;
             }
         }
 
