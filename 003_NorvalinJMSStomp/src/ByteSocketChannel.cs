@@ -83,9 +83,9 @@ namespace Norvalin.JMS.Stomp
             {
                 throw new IOException("Send failed: ByteSocket connection closed");
             }
-            catch (Exception e1)
+            catch (Exception e)
             {
-                throw new IOException("Send failed: " + e1.Message);
+                throw new IOException("Send failed: " + e.Message);
             }
 
             if (!success)

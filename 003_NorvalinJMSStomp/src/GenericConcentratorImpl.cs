@@ -9,11 +9,11 @@ namespace Norvalin.JMS.Stomp
     /// </summary>
     internal class GenericConcentratorImpl : GenericBroadcastHandler, IGenericConcentrator
     {
-        public static readonly IGenericConcentratorFactory FACTORY = new GenericConcentratorFactory_1();
+        public static readonly IGenericConcentratorFactory FACTORY = new GenericConcentratorFactory();
 
         private readonly IKZSet<IGenericSession> _sessions = new KZHashSet<IGenericSession>();
 
-        private class GenericConcentratorFactory_1 : IGenericConcentratorFactory
+        private class GenericConcentratorFactory : IGenericConcentratorFactory
         {
             public IGenericConcentrator CreateConcentrator()
             {

@@ -845,12 +845,12 @@ namespace Norvalin.JMS.Stomp
             return "[MESSAGE: [" + _serverIndex + "] " + _messageID + "]";
         }
 
-		internal class Enumeration_1 : Norvalin.Chai.KZEnumeration<String>
+		internal class PropertyNameEnumeration : Norvalin.Chai.KZEnumeration<String>
 		{
 			private System.Collections.Generic.IEnumerator<StompPropertiesContent.Property> _iter;
 			
-			internal Enumeration_1(System.Collections.Generic.IEnumerator<StompPropertiesContent.Property> iter)
-								: base((System.Collections.Generic.IEnumerator<String>)null)
+			internal PropertyNameEnumeration(System.Collections.Generic.IEnumerator<StompPropertiesContent.Property> iter)
+								: base(null)
 			{
 				_iter = iter;
 			}

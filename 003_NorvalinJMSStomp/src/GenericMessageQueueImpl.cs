@@ -3,13 +3,13 @@ using Norvalin.Chai;
 
 namespace Norvalin.JMS.Stomp {
 	internal class GenericMessageQueueImpl : IGenericMessageQueue {
-		internal static readonly IGenericMessageQueueFactory FACTORY = new GenericMessageQueueFactory_1();
+		internal static readonly IGenericMessageQueueFactory FACTORY = new GenericMessageQueueFactory();
 
 		internal GenericMessageQueueImpl() {
 		}
 
-		internal class GenericMessageQueueFactory_1 : IGenericMessageQueueFactory {
-			public GenericMessageQueueFactory_1() {
+		internal class GenericMessageQueueFactory : IGenericMessageQueueFactory {
+			public GenericMessageQueueFactory() {
 			}
 
 			public IGenericMessageQueue CreateMessageQueue() {

@@ -58,15 +58,15 @@ namespace Norvalin.JMS.Stomp {
 		/// queued listener runs.
 		/// </summary>
 		public void Synchronize(IGenericSemaphoreListener listener) {
-			Acquire(new GenericSemaphoreListener_1(this, listener));
+			Acquire(new ReleasingListener(this, listener));
 		}
 
-		internal class GenericSemaphoreListener_1 : IGenericSemaphoreListener {
+		internal class ReleasingListener : IGenericSemaphoreListener {
 			private GenericSemaphoreImpl _outer;
 
 			private IGenericSemaphoreListener _listener;
 
-			public GenericSemaphoreListener_1(GenericSemaphoreImpl outer, IGenericSemaphoreListener listener) {
+			public ReleasingListener(GenericSemaphoreImpl outer, IGenericSemaphoreListener listener) {
 				_outer = outer;
 				_listener = listener;
 			}

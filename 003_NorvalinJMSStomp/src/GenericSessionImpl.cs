@@ -13,7 +13,7 @@ namespace Norvalin.JMS.Stomp
     internal class GenericSessionImpl : GenericMessageProcessorAdapter, IGenericSession, IGenericMessageProducerListener,
         IGenericMessageConsumerListener, IGenericAcknowledgementListener, IGenericTemporaryQueueListener, IGenericTemporaryTopicListener
     {
-        internal static readonly IGenericSessionFactory _FACTORY = new GenericSessionFactory_1();
+        internal static readonly IGenericSessionFactory FACTORY = new GenericSessionFactory();
 
         private static int _nextID;
 
@@ -34,7 +34,7 @@ namespace Norvalin.JMS.Stomp
         // Set when the socket dropped: the gateway then forgets the subscriptions.
         private volatile bool _dropped;
 
-        private class GenericSessionFactory_1 : IGenericSessionFactory
+        private class GenericSessionFactory : IGenericSessionFactory
         {
             public IGenericSession CreateSession(bool transacted, int acknowledgeMode)
             {

@@ -187,7 +187,7 @@ namespace Norvalin.JMS.Stomp
 
         private void ScheduleReconnect(int delay)
         {
-            Thread_1 reconnect = new Thread_1(this, _properties);
+            ReconnectThread reconnect = new ReconnectThread(this, _properties);
             reconnect._delay = delay;
             reconnect.Start();
         }
@@ -195,16 +195,16 @@ namespace Norvalin.JMS.Stomp
         public void OnMessage(ByteBuffer buffer)
         {
             _messageSemaphore.Synchronize(
-                new GenericSemaphoreListener_2(this, buffer, _stompCodec));
+                new DecodeListener(this, buffer, _stompCodec));
         }
 
-        internal class GenericSemaphoreListener_2 : IGenericSemaphoreListener
+        internal class DecodeListener : IGenericSemaphoreListener
         {
             private readonly StompChannelImpl _channel;
             private readonly ByteBuffer _buffer;
             private readonly IStompCodec _stompCodec;
 
-            internal GenericSemaphoreListener_2(StompChannelImpl channel, ByteBuffer buffer, IStompCodec stompCodec)
+            internal DecodeListener(StompChannelImpl channel, ByteBuffer buffer, IStompCodec stompCodec)
             {
                 _channel = channel;
                 _buffer = buffer;
@@ -338,18 +338,18 @@ namespace Norvalin.JMS.Stomp
             }
 
             KZThread closeConnection = new KZThread(
-                new Runnable_3(this, _properties), "Connection Shutdown Thread");
+                new ShutdownRunnable(this, _properties), "Connection Shutdown Thread");
 
             closeConnection.Start();
 
         }
 
-        internal class Runnable_3 : IRunnable
+        internal class ShutdownRunnable : IRunnable
         {
             private readonly StompChannelImpl _channel;
             private readonly StompConnectionProperties _properties;
 
-            internal Runnable_3(StompChannelImpl channel, StompConnectionProperties properties)
+            internal ShutdownRunnable(StompChannelImpl channel, StompConnectionProperties properties)
             {
                 _channel = channel;
                 _properties = properties;
@@ -421,8 +421,8 @@ namespace Norvalin.JMS.Stomp
 
             if (!_connectedFrameReceived && _properties._connectionTimeout > 0)
             {
-                KZThread keepAlive = new KZThread(new Runnable_4(this, _properties));
-                keepAlive.Start();
+                KZThread connectionCheck = new KZThread(new ConnectionCheckRunnable(this, _properties));
+                connectionCheck.Start();
             }
 
             _handler.ProcessOpen(false);
@@ -435,12 +435,12 @@ namespace Norvalin.JMS.Stomp
 
         }
 
-        internal class Runnable_4 : IRunnable
+        internal class ConnectionCheckRunnable : IRunnable
         {
             private readonly StompChannelImpl _channel;
             private readonly StompConnectionProperties _properties;
 
-            internal Runnable_4(StompChannelImpl channel, StompConnectionProperties properties)
+            internal ConnectionCheckRunnable(StompChannelImpl channel, StompConnectionProperties properties)
             {
                 _channel = channel;
                 _properties = properties;
@@ -494,13 +494,13 @@ namespace Norvalin.JMS.Stomp
                 : base(CLOSED)
             { }
         }
-        internal class Thread_1 : KZThread
+        internal class ReconnectThread : KZThread
         {
             private StompChannelImpl _outer;
             private StompConnectionProperties _properties;
             internal int _delay;
 
-            internal Thread_1(StompChannelImpl outer, StompConnectionProperties properties)
+            internal ReconnectThread(StompChannelImpl outer, StompConnectionProperties properties)
             {
                 this._outer = outer;
                 this._properties = properties;

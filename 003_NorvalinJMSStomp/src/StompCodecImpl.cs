@@ -51,7 +51,7 @@ namespace Norvalin.JMS.Stomp
 		public static StompFrame DecodeFrame(ByteBuffer buffer)
 		{
 			StompFrame[] ret = new StompFrame[1];
-			IStompCodecListener listener = new StompCodecListener_1(ret);
+			IStompCodecListener listener = new LastFrameListener(ret);
 			IStompCodec codec = new StompCodecImpl();
 			codec.Listener = listener;
 			codec.Decode(buffer);
@@ -563,10 +563,10 @@ namespace Norvalin.JMS.Stomp
 			}
 		}
 
-		internal class StompCodecListener_1 : IStompCodecListener
+		internal class LastFrameListener : IStompCodecListener
 		{
             private StompFrame[] _ret;
-            internal StompCodecListener_1(StompFrame[] ret) 
+            internal LastFrameListener(StompFrame[] ret) 
 			{
 				this._ret = ret;
 			}

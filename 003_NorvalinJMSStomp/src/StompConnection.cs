@@ -17,8 +17,8 @@ namespace Norvalin.JMS.Stomp
 		private bool _nontransactedSessionInUse;
 		
 		// Factories
-		private IStompChannelFactory _stompConnectionFactory;
-		private IGenericSessionFactory _sessionFactory = GenericSessionImpl._FACTORY;
+		private IStompChannelFactory _stompChannelFactory;
+		private IGenericSessionFactory _sessionFactory = GenericSessionImpl.FACTORY;
 
         // JMS Connection listener
         private IStompConnectionListener _connectionListener = null;
@@ -60,14 +60,14 @@ namespace Norvalin.JMS.Stomp
 		/// <summary>
 		/// Get and set stomp connection factory
 		/// </summary>
-		internal IStompChannelFactory StompConnectionFactory {
+		internal IStompChannelFactory StompChannelFactory {
 			
 			get {
-				return _stompConnectionFactory;
+				return _stompChannelFactory;
 			}
 			
 			set {
-				_stompConnectionFactory = value;
+				_stompChannelFactory = value;
 			}
 		}
 		
@@ -141,7 +141,7 @@ namespace Norvalin.JMS.Stomp
 			}
 			
 			_connectFuture = new GenericVoidFuture();
-			_channel = _stompConnectionFactory.CreateChannel();
+			_channel = _stompChannelFactory.CreateChannel();
 			
 			_channel.Connect();
 			_connectFuture.Await();

@@ -92,7 +92,7 @@ namespace Norvalin.JMS.Stomp
 			startStopHandler.ExceptionListener = connection;
 			stompHandler.ExceptionListener = connection;
 
-			connection.StompConnectionFactory = new StompChannelFactory_1(this, stompHandler, _properties, connection, _channelFactory);
+			connection.StompChannelFactory = new StompChannelFactory(this, stompHandler, _properties, connection, _channelFactory);
 			
 			//
 			// connect blocks until connected or times out waiting
@@ -103,7 +103,7 @@ namespace Norvalin.JMS.Stomp
 			return connection;
 		}
 
-		private class StompChannelFactory_1 : IStompChannelFactory
+		private class StompChannelFactory : IStompChannelFactory
 		{
             private StompConnectionFactory _factory;
             private IStompHandler _handler;
@@ -111,7 +111,7 @@ namespace Norvalin.JMS.Stomp
             private StompConnection _conn;
             private IGenericChannelFactory _channelFactory;
 
-			internal StompChannelFactory_1(StompConnectionFactory factory, IStompHandler handler, StompConnectionProperties properties, StompConnection conn, IGenericChannelFactory channelFactory)
+			internal StompChannelFactory(StompConnectionFactory factory, IStompHandler handler, StompConnectionProperties properties, StompConnection conn, IGenericChannelFactory channelFactory)
 			{
 				this._factory = factory;
 				this._handler = handler;
@@ -130,16 +130,16 @@ namespace Norvalin.JMS.Stomp
                 answer.ExceptionListener = _conn;
                 if (_channelFactory == null)
                 {
-                    _channelFactory = new GenericChannelFactory_1(_factory._url);
+                    _channelFactory = new ByteSocketChannelFactory(_factory._url);
                 }
                 answer.ChannelFactory = _channelFactory;
 				return answer;
 			}
 
-            private class GenericChannelFactory_1 : IGenericChannelFactory
+            private class ByteSocketChannelFactory : IGenericChannelFactory
             {
                 private Uri _uri;
-                internal GenericChannelFactory_1(Uri uri)
+                internal ByteSocketChannelFactory(Uri uri)
                 {
                     _uri = uri;
                 }

@@ -126,18 +126,18 @@ namespace Norvalin.JMS.Stomp
                 if (_deliveries == null)
                 {
                     _deliveries = new ConcurrentQueue<IGenericMessage>();
-                    new KZThread(new Runnable_1(this, _deliveries), "Message Delivery Thread").Start();
+                    new KZThread(new DeliveryRunnable(this, _deliveries), "Message Delivery Thread").Start();
                 }
                 _deliveries.Put(message);
             }
         }
 
-        private class Runnable_1 : IRunnable
+        private class DeliveryRunnable : IRunnable
         {
             private readonly StompHandlerImpl _handler;
             private readonly IBlockingQueue<IGenericMessage> _deliveries;
 
-            internal Runnable_1(StompHandlerImpl handler, IBlockingQueue<IGenericMessage> deliveries)
+            internal DeliveryRunnable(StompHandlerImpl handler, IBlockingQueue<IGenericMessage> deliveries)
             {
                 _handler = handler;
                 _deliveries = deliveries;
