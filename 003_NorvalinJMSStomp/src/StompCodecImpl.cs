@@ -12,11 +12,6 @@ namespace Norvalin.JMS.Stomp
 	/// multiple frames which each have a content-length, we need to keep track
 	/// of how many bytes we've already decoded so we know where we're at in the frame.
 	/// </summary>
-    /// <remarks>
-	/// Stomp uses a <code>readBuffer</code> to handle incomplete input. If we have
-	/// multiple frames which each have a content-length, we need to keep track
-	/// of how many bytes we've already decoded so we know where we're at in the frame.
-	/// </remarks>
 	internal class StompCodecImpl : IStompCodec
     {
 		private static readonly Encoding UTF8 = Encoding.UTF8;
@@ -60,9 +55,9 @@ namespace Norvalin.JMS.Stomp
 		
 		// ----------------------------------------------------------
 		
-		public void Decode(ByteBuffer in_)
+		public void Decode(ByteBuffer buffer)
 		{
-			_readBuffer.PutBuffer(in_);
+			_readBuffer.PutBuffer(buffer);
 			_readBuffer.Limit = _readBuffer.Position;
 			_readBuffer.Position = _readFrameAt;
 			while (true) 
@@ -198,8 +193,7 @@ namespace Norvalin.JMS.Stomp
 				}
 				
 				// We have a complete frame
-				StompFrame.EKind fk = (StompFrame.EKind)Enum.Parse(typeof(StompFrame.EKind), command, true);
-				StompFrame frame = new StompFrame(fk);
+				StompFrame frame = new StompFrame(kind);
 				frame.Headers = headers;
 				frame.PropertiesContent = propertiesContent;
 				// Copy the body so the frame does not share the read buffer
@@ -378,15 +372,15 @@ namespace Norvalin.JMS.Stomp
 				{
 					throw new StompException("Protocol violation while decoding properties content");
 				}
-				byte[] name = new byte[nameLength];
-				buf.Get(name, 0, nameLength);
-				ByteBuffer Name = ByteBuffer.Wrap(name);
-				StompDataType Type = StompDataType.DecodeDataTypeByte(buf.Get());
-				ByteBuffer Value = null;
-				if (Type != StompDataType.NULL)
+				byte[] nameBytes = new byte[nameLength];
+				buf.Get(nameBytes, 0, nameLength);
+				ByteBuffer name = ByteBuffer.Wrap(nameBytes);
+				StompDataType type = StompDataType.DecodeDataTypeByte(buf.Get());
+				ByteBuffer value = null;
+				if (type != StompDataType.NULL)
 				{
 					byte[] val = null;
-					int varLength = Type.FixedLength;
+					int varLength = type.FixedLength;
 					if (varLength == -1)
 					{
 						byte b1 = buf.Get();
@@ -410,11 +404,11 @@ namespace Norvalin.JMS.Stomp
 					}
 					byte[] valueBuf = new byte[valLength];
 					buf.Get(valueBuf, 0, valLength);
-					Value = ByteBuffer.Wrap(valueBuf);
+					value = ByteBuffer.Wrap(valueBuf);
 				}
 
-				propertiesContent.AddProperty(Name, Type, Value);
-				offset += CalculatePropertyCapacity(Name, Type, Value);
+				propertiesContent.AddProperty(name, type, value);
+				offset += CalculatePropertyCapacity(name, type, value);
 
                 if (offset == length)
 				{
@@ -424,9 +418,7 @@ namespace Norvalin.JMS.Stomp
 
 			if (offset != length)
 			{
-				string msg = "Protocol violation while decoding properties content";
-				StompException e = new StompException(msg);
-				throw e;
+				throw new StompException("Protocol violation while decoding properties content");
 			}
 
 			return propertiesContent;
@@ -508,8 +500,7 @@ namespace Norvalin.JMS.Stomp
 			else
 			{
                 string message = "Invalid property length = {0}. Property length must be in the range 0 <= length <= (2^14 -1)";
-                object[] tmp = { length };
-				message = string.Format(message, tmp);
+				message = string.Format(message, length);
 				throw new InvalidOperationException(message);
 			}
 		}
@@ -528,7 +519,7 @@ namespace Norvalin.JMS.Stomp
 			else
 			{
 				buf.Put((byte) 0x7F);
-				buf.PutLong((long) length);
+				buf.PutLong(length);
 			}
 		}
 

@@ -58,7 +58,7 @@ namespace Norvalin.JMS.Stomp
 		}
 		
 		/// <summary>
-		/// Get and set stomp connection factory
+		/// Get and set stomp channel factory
 		/// </summary>
 		internal IStompChannelFactory StompChannelFactory {
 			

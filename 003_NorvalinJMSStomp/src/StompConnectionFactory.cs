@@ -42,7 +42,7 @@ namespace Norvalin.JMS.Stomp
 
 		public IConnection CreateConnection()
 		{
-			return CreateConnection((string)null, (string)null);
+			return CreateConnection(null, null);
 		}
 		
 		/// <summary>
