@@ -72,13 +72,9 @@ namespace Norvalin.JMS.Stomp
 		internal static IKZCollection<String> GetInvalidIdentifierSet()
 		{
 			IKZCollection<String> set = new KZHashSet<String>();
+			foreach (String id in _invalidIdentifiers)
 			{
-				String id;
-				String[] identifiers = _invalidIdentifiers;
-				int length = identifiers.Length;
-				for (int index = 0; index < length; ++index)
-				{ id = identifiers[index];
-				  set.Add(id); }
+				set.Add(id);
 			}
 			return set;
 		}
@@ -151,9 +147,8 @@ namespace Norvalin.JMS.Stomp
 		{
 			set
 			{
-				byte[] correlationIDAsBytes = value;
 				// Stored as a copy so later changes to the caller's array do not alter the header.
-				this._correlationIDAsBytes = ArrayUtil.Clone(correlationIDAsBytes);
+				this._correlationIDAsBytes = ArrayUtil.Clone(value);
 				this._correlationID = null;
 			}
 			get

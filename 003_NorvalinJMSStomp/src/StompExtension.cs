@@ -110,7 +110,6 @@ namespace Norvalin.JMS.Stomp
             {
                 // Entries are not trimmed, so a space after a comma makes the next entry fail the
                 // prefix check.
-                enabledExtensions = new KZHashSet<StompExtension>();
                 String[] enabledExtensionStrings = extensionsHeader.Split(',');
                 foreach (String enabledExtension in enabledExtensionStrings)
                 {

@@ -109,8 +109,7 @@ namespace Norvalin.JMS.Stomp
             get { return _headers; }
             set
             {
-                IKZMap<string, string> newheaders = value;
-                _headers = newheaders;
+                _headers = value;
             }
         }
 
@@ -170,8 +169,7 @@ namespace Norvalin.JMS.Stomp
                 // Flip after reading the whole buffer sets limit back to the old limit and
                 // position to zero, so the property can be read again.
                 value.Flip();
-                var stompDataRetVal = type.AsObject(buffer);
-                return stompDataRetVal;
+                return type.AsObject(buffer);
             }
             else
             {
