@@ -59,9 +59,9 @@ namespace Norvalin.JMS.Stomp
 
         public void Close()
         {
-            // Skips Close when ReadyState is already 2, so calling Close twice does not call the
+            // Skips Close when ReadyState is already CLOSED, so calling Close twice does not call the
             // socket's Close again.
-            if (_byteSocket.ReadyState != 2)
+            if (_byteSocket.ReadyState != ByteSocket.CLOSED)
             {
                 _byteSocket.Close();
             }
