@@ -164,8 +164,7 @@ namespace Norvalin.HTML5
         /// </summary>
         public int IndexOf(byte b)
         {
-            int index = System.Array.IndexOf(_array, b, _position, Remaining());
-            return index;
+            return System.Array.IndexOf(_array, b, _position, Remaining());
         }
 
         // ------------------------------------------------------------ reads
