@@ -177,8 +177,7 @@ namespace Norvalin.JMS.Stomp
             public override byte[] AsBytes(object value)
             {
                 byte boolVal = System.Convert.ToBoolean(value) ? TRUE_BYTE : FALSE_BYTE;
-                byte[] payload = new byte[] { boolVal };
-                return payload;
+                return new byte[] { boolVal };
             }
 
             public override int FixedLength
@@ -219,8 +218,7 @@ namespace Norvalin.JMS.Stomp
             public override byte[] AsBytes(object value)
             {
                 byte byteVal = System.Convert.ToByte(value);
-                byte[] payload = new byte[] { byteVal };
-                return payload;
+                return new byte[] { byteVal };
             }
 
             public override int FixedLength
@@ -249,8 +247,7 @@ namespace Norvalin.JMS.Stomp
             /// </summary>
             public override byte[] AsBytes(object value)
             {
-                byte[] payload = value as byte[];
-                return payload;
+                return value as byte[];
             }
 
             public override object AsObject(byte[] value)
